@@ -33,6 +33,11 @@ namespace BrilaLix.hyperDroid.Installer
             }
             #endregion
 
+            if (!CopyBrilalixFilesAndData())
+            {
+                return (int)InstallerCodes.Installer_FilesCopyFailure;
+            }
+
             if (Oem.Instance.IsAddMessagingSupport)
             {
                 InstallerUtils.InstallerUtils.AddMessagingSupport();

@@ -25,7 +25,8 @@ namespace BrilaLix.hyperDroid.InstallerUtils
         Installer_Plus_FileNotInExe = -42,
         Installer_ServiceStillHasDeleteFlag = -43,
         Installer_VmPlusGlobalConfigCreationFail = -44,
-        Installer_VmPlusConfigCreationFail = -45
+        Installer_VmPlusConfigCreationFail = -45,
+        Installer_FilesCopyFailure = -46
     }
 
     public enum ErrorCodes

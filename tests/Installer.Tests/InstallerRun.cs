@@ -1,0 +1,115 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+
+namespace Installer.Tests
+{
+    /// <summary>
+    /// A copy of the built installer (out/) with its payload in a temporary folder, run as a
+    /// subprocess the way the start command runs it, with its own HKLM, HOME and TMPDIR.
+    /// </summary>
+    internal sealed class InstallerRun : IDisposable
+    {
+        public readonly string Root = Path.Combine(Path.GetTempPath(), "installer-" + Guid.NewGuid().ToString("N"));
+        public string Dir { get { return Path.Combine(Root, "build"); } }
+        public string Registry { get { return Path.Combine(Root, "registry"); } }
+        public string Home { get { return Path.Combine(Root, "home"); } }
+        public string Temp { get { return Path.Combine(Root, "tmp"); } }
+        public string InstallDir { get { return Path.Combine(Dir, "ProgramFiles"); } }
+        public string DataDir { get { return Path.Combine(Dir, "ProgramData"); } }
+
+        public InstallerRun()
+        {
+            CopyTree(VmConfigTests.RepoFile("out"), Dir);
+            Directory.CreateDirectory(Registry);
+            Directory.CreateDirectory(Home);
+            Directory.CreateDirectory(Temp);
+        }
+
+        private static void CopyTree(string src, string dst)
+        {
+            Directory.CreateDirectory(dst);
+            foreach (string file in Directory.GetFiles(src))
+            {
+                File.Copy(file, Path.Combine(dst, Path.GetFileName(file)));
+                Process.Start("chmod", "--reference=\"" + file + "\" \"" + Path.Combine(dst, Path.GetFileName(file)) + "\"").WaitForExit();
+            }
+            foreach (string dir in Directory.GetDirectories(src).Where(d => Path.GetFileName(d) != "registry"))
+            {
+                CopyTree(dir, Path.Combine(dst, Path.GetFileName(dir)));
+            }
+        }
+
+        /// <summary>
+        /// Runs the installer with the arguments; returns its exit code as Linux keeps it (low 8 bits).
+        /// </summary>
+        public int Run(params string[] args)
+        {
+            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(Dir, "Installer.exe") + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
+            {
+                UseShellExecute = false,
+                WorkingDirectory = Dir,
+            };
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Registry;
+            info.EnvironmentVariables["HOME"] = Home;
+            info.EnvironmentVariables["TMPDIR"] = Temp;
+            info.EnvironmentVariables["PATH"] = Path.Combine(Dir, "tools") + ":" + Environment.GetEnvironmentVariable("PATH");
+            using (Process process = Process.Start(info))
+            {
+                Assert(process.WaitForExit(180000), "the installer did not finish");
+                return process.ExitCode & 0xFF;
+            }
+        }
+
+        public string Log
+        {
+            get { return string.Concat(Directory.GetFiles(Dir, "Installer_*.log").Select(File.ReadAllText)); }
+        }
+
+        /// <summary>
+        /// A value of the subprocess's HKLM (hive "LocalMachine") or HKCU ("CurrentUser"), read from
+        /// the files Mono keeps them in; null where the key or value is missing.
+        /// </summary>
+        public string Value(string hive, string keyPath, string name)
+        {
+            string dir = hive == "CurrentUser" ? Path.Combine(Home, ".mono", "registry", hive) : Path.Combine(Registry, hive);
+            foreach (string part in keyPath.Split('\\'))
+            {
+                dir = Directory.Exists(dir) ? Directory.GetDirectories(dir).FirstOrDefault(d => string.Equals(Path.GetFileName(d), part, StringComparison.OrdinalIgnoreCase)) : null;
+                if (dir == null)
+                {
+                    return null;
+                }
+            }
+            string values = Path.Combine(dir, "values.xml");
+            if (!File.Exists(values))
+            {
+                return name == null ? "" : null;
+            }
+            XElement value = XDocument.Load(values).Root.Elements("value").FirstOrDefault(v => (string)v.Attribute("name") == name);
+            return name == null ? "" : value == null ? null : string.Join("|", value.Elements("string").Select(s => s.Value).DefaultIfEmpty(value.Value));
+        }
+
+        public string Hklm(string keyPath, string name = null)
+        {
+            return Value("LocalMachine", keyPath, name);
+        }
+
+        private static void Assert(bool condition, string message)
+        {
+            if (!condition)
+            {
+                throw new TimeoutException(message);
+            }
+        }
+
+        public void Dispose()
+        {
+            Process.Start("pkill", "-f \"" + Root + "\"").WaitForExit();
+            Directory.Delete(Root, true);
+        }
+    }
+}
