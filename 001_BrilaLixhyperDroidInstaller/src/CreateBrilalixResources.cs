@@ -110,7 +110,7 @@ namespace BrilaLix.hyperDroid.Installer
                 {
                     Logger.Info("the desktop shortcut created successfully, Now trying to create the start menu shortcut");
                     InstallerUtils.InstallerUtils.CreateStartMenuShortcut(
-                        desktopShortcutFileName);
+                        generatedShortcutPath);
                 }
             }
             #endregion

@@ -243,7 +243,10 @@ namespace BrilaLix.hyperDroid.Installer
             {
                 createBrilalixRegistry.SetAutorunReg();
             }
+            createBrilalixRegistry.SetApkHandlerOpenWithRegistry();
             #endregion
+
+            new CreateBrilalixResources().CreateResources(installerProperties.InstallDir, installerProperties.DataDir);
             Logger.Info("returning succss exit code");
             return 0;
         }

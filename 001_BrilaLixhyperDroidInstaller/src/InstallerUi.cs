@@ -266,7 +266,8 @@ namespace BrilaLix.hyperDroid.Installer
                 	Logger.Error("Exception in SetGenerateIDKey: " + ex.ToString());
                 }
                 Logger.Info("Installation successfully completed");
-                Environment.Exit(result);
+                sChkLaunchBrilalix = installerProperties.IsLaunchAppPlayerOnInstallation;
+                ExitInstaller(this, EventArgs.Empty);
             }
             else if ( result != 0)
             {
@@ -344,7 +345,7 @@ namespace BrilaLix.hyperDroid.Installer
 		{
 			bwInstallProduct.ReportProgress(5, ((InstallerStages)5).ToString());
 			PreInstallChecks pc = new PreInstallChecks(installerProperties, installerProperties.InstallDir, installerProperties.DataDir);
-			int preInstallCheckResult = pc.PerformPreInstallChecks();
+			int preInstallCheckResult = pc.PerformPreInstallChecks(installerProperties.IsStartedByClient);
 
 			Logger.Info("The Pre-Install check results are {0}", preInstallCheckResult);
 			installerProperties.PreInstallCheckResults = preInstallCheckResult;

@@ -93,6 +93,44 @@ namespace Installer.Tests
             return name == null ? "" : value == null ? null : string.Join("|", value.Elements("string").Select(s => s.Value).DefaultIfEmpty(value.Value));
         }
 
+        /// <summary>
+        /// Whether a process runs the file (a stand-in script) at this path, waiting a little for
+        /// one just started.
+        /// </summary>
+        public static bool IsRunning(string path)
+        {
+            for (int i = 0; i < 20; i++)
+            {
+                using (Process pgrep = Process.Start(new ProcessStartInfo("pgrep", "-f \"" + path + "\"") { UseShellExecute = false }))
+                {
+                    pgrep.WaitForExit();
+                    if (pgrep.ExitCode == 0)
+                    {
+                        return true;
+                    }
+                }
+                System.Threading.Thread.Sleep(100);
+            }
+            return false;
+        }
+
+        public void RemoveGlProbes()
+        {
+            File.Delete(Path.Combine(InstallDir, "amd64", "HD-GLCheck.exe"));
+            File.Delete(Path.Combine(InstallDir, "x86", "HD-GLCheck.exe"));
+        }
+
+        /// <summary>
+        /// Sets a DWORD of the subprocess's HKLM before it runs, in the file Mono keeps the key's
+        /// values in.
+        /// </summary>
+        public void SetHklm(string keyPath, string name, int value)
+        {
+            string dir = Path.Combine(Registry, "LocalMachine", keyPath.ToLowerInvariant().Replace('\\', Path.DirectorySeparatorChar));
+            Directory.CreateDirectory(dir);
+            new XElement("values", new XElement("value", new XAttribute("name", name), new XAttribute("type", "int"), value)).Save(Path.Combine(dir, "values.xml"));
+        }
+
         public string Hklm(string keyPath, string name = null)
         {
             return Value("LocalMachine", keyPath, name);
