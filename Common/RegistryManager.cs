@@ -151,18 +151,19 @@ namespace BrilaLix.hyperDroid.Common
             string name = key == null ? "(null)" : key.Name;
             try
             {
-                // Keys opened for writing lack WRITE_DAC: reopen an HKLM key for ChangePermissions.
-                string hklm = Registry.LocalMachine.Name + @"\";
-                using (RegistryKey dacKey = name.StartsWith(hklm, StringComparison.OrdinalIgnoreCase)
-                    ? Registry.LocalMachine.OpenSubKey(name.Substring(hklm.Length), RegistryKeyPermissionCheck.ReadWriteSubTree,
-                        RegistryRights.ChangePermissions | RegistryRights.ReadPermissions)
-                    : null)
+                try
                 {
-                    RegistryKey target = dacKey ?? key;
-                    RegistrySecurity security = target.GetAccessControl();
-                    security.AddAccessRule(new RegistryAccessRule(new SecurityIdentifier("S-1-1-0"), RegistryRights.FullControl,
-                        InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Allow));
-                    target.SetAccessControl(security);
+                    AddEveryoneFullControl(key);
+                }
+                catch (UnauthorizedAccessException)
+                {
+                    // A key opened for writing lacks WRITE_DAC: reopen the HKLM key for ChangePermissions.
+                    string hklm = Registry.LocalMachine.Name + @"\";
+                    using (RegistryKey dacKey = Registry.LocalMachine.OpenSubKey(name.Substring(hklm.Length),
+                        RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.ChangePermissions | RegistryRights.ReadPermissions))
+                    {
+                        AddEveryoneFullControl(dacKey);
+                    }
                 }
                 Logger.Info("Granted Everyone full control on {0}", name);
                 return true;
@@ -172,6 +173,14 @@ namespace BrilaLix.hyperDroid.Common
                 Logger.Error("Could not grant Everyone full control on {0}: {1}: {2}", name, ex.GetType().Name, ex.Message);
                 return false;
             }
+        }
+
+        private static void AddEveryoneFullControl(RegistryKey key)
+        {
+            RegistrySecurity security = key.GetAccessControl();
+            security.AddAccessRule(new RegistryAccessRule(new SecurityIdentifier("S-1-1-0"), RegistryRights.FullControl,
+                InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Allow));
+            key.SetAccessControl(security);
         }
 
         /// <summary>

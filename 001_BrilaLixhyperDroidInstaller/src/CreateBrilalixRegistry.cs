@@ -187,7 +187,7 @@ namespace BrilaLix.hyperDroid.Installer
                     if (installerProperties.IsPartialUpgrade)
                     {
                         Logger.Info("Making partial upgrade block device 4");
-                        string bstAndroidDir = Strings.GetBstAndroidDir("Androi");
+                        string bstAndroidDir = Strings.GetBstAndroidDir("Android");
                         string updatePartitionPath = Path.Combine(bstAndroidDir, "Update.vdi");
                         RegistryManager.Instance.mVmKeys[vmName].BlockDevice4Name = "sde1";
                         RegistryManager.Instance.mVmKeys[vmName].BlockDevice4Path = updatePartitionPath;

@@ -113,6 +113,11 @@ namespace BrilaLix.hyperDroid.Installer
             }
             #endregion
 
+            if (installerProperties.IsUpgradeScenario && !new UpgradeWithLatestBstkFileStructure().HandleUpgrade(installerProperties))
+            {
+                return (int)InstallerCodes.Installer_UpgradeFailure;
+            }
+
             #region Run OEM specific Fixes for marked OEMs
 
             #region FIX OLE

@@ -211,6 +211,22 @@ namespace BrilaLix.hyperDroid.Installer
 
         private static void CheckIfUpgrade(InstallerProperties installerProperties)
         {
+            if (string.IsNullOrEmpty(RegistryManager.Instance.Version))
+            {
+                Logger.Info("No installed version found, fresh install");
+                return;
+            }
+            AbortIfAlreadyInstalled();
+            installerProperties.IsUpgradeScenario = true;
+            try
+            {
+                installerProperties.IsPrevInstallationRegistryPermissionWithFullAccess = CheckIfPreviousInstallationRegistryHadFullAccessControl();
+            }
+            catch (Exception e)
+            {
+                Logger.Error("Failed to check the registry permissions of the previous installation. err: " + e.ToString());
+            }
+            installerProperties.IsPartialUpgrade = CheckIfBuildIsPartialUpgrade(Path.Combine(Configs.getProgamDataDir(), "Android"));
         }
 
         private static bool CheckIfPreviousInstallationRegistryHadFullAccessControl()

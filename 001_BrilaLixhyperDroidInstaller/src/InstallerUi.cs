@@ -383,6 +383,10 @@ namespace BrilaLix.hyperDroid.Installer
 				bwInstallProduct.ReportProgress(5, ((InstallerStages)5).ToString());
 				DeployProduct dp = new DeployProduct(bwInstallProduct, installerProperties);
 				result = dp.StartDeployment();
+				if (result == 0 && installerProperties.IsUpgradeScenario)
+				{
+					InstallerUtils.InstallerUtils.DeleteBackUpPostUpgrade(installerProperties.BackupInstallDir, installerProperties.BackupDataDir, RegistryManager.Instance.BaseKeyPath);
+				}
 			}
 			else
 			{

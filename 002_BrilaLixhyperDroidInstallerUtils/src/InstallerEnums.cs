@@ -26,7 +26,8 @@ namespace BrilaLix.hyperDroid.InstallerUtils
         Installer_ServiceStillHasDeleteFlag = -43,
         Installer_VmPlusGlobalConfigCreationFail = -44,
         Installer_VmPlusConfigCreationFail = -45,
-        Installer_FilesCopyFailure = -46
+        Installer_FilesCopyFailure = -46,
+        Installer_UpgradeFailure = -47
     }
 
     public enum ErrorCodes

@@ -43,20 +43,35 @@ namespace Installer.Tests
         }
 
         /// <summary>
-        /// Runs the installer with the arguments; returns its exit code as Linux keeps it (low 8 bits).
+        /// Another copy of the built installer, in Root/name.
         /// </summary>
+        public string AddBuild(string name)
+        {
+            CopyTree(VmConfigTests.RepoFile("out"), Path.Combine(Root, name));
+            return Path.Combine(Root, name);
+        }
+
         public int Run(params string[] args)
         {
-            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(Dir, "Installer.exe") + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
+            return RunFrom(Dir, args);
+        }
+
+        /// <summary>
+        /// Runs the installer of the build folder with the arguments; returns its exit code as
+        /// Linux keeps it (low 8 bits).
+        /// </summary>
+        public int RunFrom(string build, params string[] args)
+        {
+            var info = new ProcessStartInfo("mono", "\"" + Path.Combine(build, "Installer.exe") + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
             {
                 UseShellExecute = false,
-                WorkingDirectory = Dir,
+                WorkingDirectory = build,
             };
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
             info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Registry;
             info.EnvironmentVariables["HOME"] = Home;
             info.EnvironmentVariables["TMPDIR"] = Temp;
-            info.EnvironmentVariables["PATH"] = Path.Combine(Dir, "tools") + ":" + Environment.GetEnvironmentVariable("PATH");
+            info.EnvironmentVariables["PATH"] = Path.Combine(build, "tools") + ":" + Environment.GetEnvironmentVariable("PATH");
             using (Process process = Process.Start(info))
             {
                 Assert(process.WaitForExit(180000), "the installer did not finish");
@@ -121,14 +136,18 @@ namespace Installer.Tests
         }
 
         /// <summary>
-        /// Sets a DWORD of the subprocess's HKLM before it runs, in the file Mono keeps the key's
-        /// values in.
+        /// Sets a value (an int is a DWORD) of the subprocess's HKLM while it does not run, in the
+        /// file Mono keeps the key's values in.
         /// </summary>
-        public void SetHklm(string keyPath, string name, int value)
+        public void SetHklm(string keyPath, string name, object value)
         {
             string dir = Path.Combine(Registry, "LocalMachine", keyPath.ToLowerInvariant().Replace('\\', Path.DirectorySeparatorChar));
+            string file = Path.Combine(dir, "values.xml");
             Directory.CreateDirectory(dir);
-            new XElement("values", new XElement("value", new XAttribute("name", name), new XAttribute("type", "int"), value)).Save(Path.Combine(dir, "values.xml"));
+            XElement values = File.Exists(file) ? XElement.Load(file) : new XElement("values");
+            values.Elements("value").Where(v => (string)v.Attribute("name") == name).Remove();
+            values.Add(new XElement("value", new XAttribute("name", name), new XAttribute("type", value is int ? "int" : "string"), value));
+            values.Save(file);
         }
 
         public string Hklm(string keyPath, string name = null)

@@ -27,7 +27,7 @@ namespace Installer.Tests
             return Path.Combine(dir, relative);
         }
 
-        private string MakeAndroidBstk(string installDir, string dataDir, bool isPartialUpgrade)
+        internal static string MakeAndroidBstk(string installDir, string dataDir, bool isPartialUpgrade)
         {
             Directory.CreateDirectory(Path.Combine(dataDir, "Android"));
             File.Copy(RepoFile("stubs/payload/ProgramData/Android/Android.bstk.in"), Path.Combine(dataDir, "Android", "Android.bstk.in"));
