@@ -392,6 +392,19 @@ namespace BrilaLix.hyperDroid.Installer
 			{
 				Logger.Error("Create Back up for upgrade result is {0}, rolling back changes if any", result);
 			}
+
+			if (result != 0 || installerProperties.IsDummyRollBackScenario || CheckForcedRollback())
+			{
+				RollBack rollBack = new RollBack(bwInstallProduct, installerProperties);
+				if (!(installerProperties.IsUpgradeScenario ? rollBack.RollBackUpgrade() : rollBack.RollBackFreshInstall()))
+				{
+					Logger.Error("Rollback failed");
+				}
+				if (result == 0)
+				{
+					result = (int)InstallerCodes.Installer_RolledBackOnRequest;
+				}
+			}
 		}
 
 		private bool CheckForcedRollback()

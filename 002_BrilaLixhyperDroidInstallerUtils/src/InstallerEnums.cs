@@ -27,7 +27,8 @@ namespace BrilaLix.hyperDroid.InstallerUtils
         Installer_VmPlusGlobalConfigCreationFail = -44,
         Installer_VmPlusConfigCreationFail = -45,
         Installer_FilesCopyFailure = -46,
-        Installer_UpgradeFailure = -47
+        Installer_UpgradeFailure = -47,
+        Installer_RolledBackOnRequest = -48
     }
 
     public enum ErrorCodes

@@ -22,6 +22,7 @@ namespace Installer.Tests
 
         public InstallerRun()
         {
+            Directory.CreateDirectory(Root);
             CopyTree(VmConfigTests.RepoFile("out"), Dir);
             Directory.CreateDirectory(Registry);
             Directory.CreateDirectory(Home);
@@ -30,15 +31,13 @@ namespace Installer.Tests
 
         private static void CopyTree(string src, string dst)
         {
-            Directory.CreateDirectory(dst);
-            foreach (string file in Directory.GetFiles(src))
+            using (Process cp = Process.Start(new ProcessStartInfo("cp", "-a \"" + src + "\" \"" + dst + "\"") { UseShellExecute = false }))
             {
-                File.Copy(file, Path.Combine(dst, Path.GetFileName(file)));
-                Process.Start("chmod", "--reference=\"" + file + "\" \"" + Path.Combine(dst, Path.GetFileName(file)) + "\"").WaitForExit();
+                cp.WaitForExit();
             }
-            foreach (string dir in Directory.GetDirectories(src).Where(d => Path.GetFileName(d) != "registry"))
+            if (Directory.Exists(Path.Combine(dst, "registry")))
             {
-                CopyTree(dir, Path.Combine(dst, Path.GetFileName(dir)));
+                Directory.Delete(Path.Combine(dst, "registry"), true);
             }
         }
 
