@@ -222,6 +222,7 @@ namespace BrilaLix.hyperDroid.Common
             {
                 object data = value is bool flag ? (flag ? 1 : 0) : (object)value;
                 key.SetValue(name, data ?? (typeof(T) == typeof(string[]) ? (object)new string[0] : string.Empty));
+                key.Flush();
             }
         }
     }

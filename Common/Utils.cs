@@ -78,7 +78,9 @@ namespace BrilaLix.hyperDroid.Common
             using (Process proc = new Process())
             {
                 proc.StartInfo.FileName = cmd;
-                proc.StartInfo.Arguments = args;
+                // Mono splits the arguments as a POSIX shell does, where a backslash escapes the
+                // next character: doubled, the backslashes of Windows paths arrive as written.
+                proc.StartInfo.Arguments = Type.GetType("Mono.Runtime") != null ? args.Replace("\\", "\\\\") : args;
                 proc.StartInfo.UseShellExecute = false;
                 proc.StartInfo.CreateNoWindow = true;
                 proc.StartInfo.RedirectStandardOutput = true;

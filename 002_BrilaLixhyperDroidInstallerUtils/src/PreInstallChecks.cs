@@ -254,7 +254,7 @@ namespace BrilaLix.hyperDroid.InstallerUtils
                     Logger.Error(string.Format("Error occurred, GL check failed"));
                     return false;
                 }
-                SetInstallerPropertiesForGL(glRenderMode, glVersion, glRenderer, glVendor);
+                SetInstallerPropertiesForGL(glRenderMode, glRenderer, glVendor, glVersion);
             }
             else
             {
@@ -265,7 +265,7 @@ namespace BrilaLix.hyperDroid.InstallerUtils
                     Logger.Error(string.Format("Error occurred, GL check failed"));
                     return false;
                 }
-                SetInstallerPropertiesForGL(glRenderMode, glVersion, glRenderer, glVendor);
+                SetInstallerPropertiesForGL(glRenderMode, glRenderer, glVendor, glVersion);
             }
             return true;
         }
