@@ -7,7 +7,9 @@ root=$(cd "$(dirname "$0")/.." && pwd)
 export MONO_IOMAP=all
 export MONO_REGISTRY_PATH=${MONO_REGISTRY_PATH:-$root/out/registry}
 export PATH="$root/out/tools:$PATH"
-mkdir -p "$MONO_REGISTRY_PATH"
+# The keys every Windows machine has that the installer opens without creating them.
+mkdir -p "$MONO_REGISTRY_PATH/LocalMachine/software/microsoft/windows/currentversion/uninstall" \
+    "$MONO_REGISTRY_PATH/LocalMachine/software/classes/installer/products" "$MONO_REGISTRY_PATH/ClassesRoot/installer/products"
 xvfb-run -a mono "$root/out/Installer.exe" "$@"
 code=$?
 echo "Installer exit code: $(( code > 127 ? code - 256 : code )) ($code)"

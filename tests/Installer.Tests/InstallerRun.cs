@@ -24,7 +24,10 @@ namespace Installer.Tests
         {
             Directory.CreateDirectory(Root);
             CopyTree(VmConfigTests.RepoFile("out"), Dir);
-            Directory.CreateDirectory(Registry);
+            foreach (string key in new[] { @"LocalMachine/software/microsoft/windows/currentversion/uninstall", @"LocalMachine/software/classes/installer/products", @"ClassesRoot/installer/products" })
+            {
+                Directory.CreateDirectory(Path.Combine(Registry, key));
+            }
             Directory.CreateDirectory(Home);
             Directory.CreateDirectory(Temp);
         }
