@@ -130,7 +130,7 @@ namespace BrilaLix.hyperDroid.Common
                 catch (Exception ex)
                 {
                     Logger.Info("Move failed ({0}), copying instead", ex.Message);
-                    CopyDirectory(src, dst);
+                    Utils.CopyRecursive(src, dst);
                     Directory.Delete(src, true);
                 }
                 return true;
@@ -139,19 +139,6 @@ namespace BrilaLix.hyperDroid.Common
             {
                 Logger.Error("Could not back up {0} to {1}: {2}", src, dst, ex.ToString());
                 return false;
-            }
-        }
-
-        private static void CopyDirectory(string src, string dst)
-        {
-            Directory.CreateDirectory(dst);
-            foreach (string file in Directory.GetFiles(src))
-            {
-                File.Copy(file, Path.Combine(dst, Path.GetFileName(file)), true);
-            }
-            foreach (string dir in Directory.GetDirectories(src))
-            {
-                CopyDirectory(dir, Path.Combine(dst, Path.GetFileName(dir)));
             }
         }
     }

@@ -39,16 +39,7 @@ namespace BrilaLix.hyperDroid.Common
                     Logger.Info("No {0}, using the default OEM settings", path);
                     return;
                 }
-                foreach (string rawLine in File.ReadAllLines(path))
-                {
-                    string line = rawLine.Trim();
-                    int eq = line.IndexOf('=');
-                    if (line.StartsWith("#") || eq <= 0)
-                    {
-                        continue;
-                    }
-                    mValues[line.Substring(0, eq).Trim()] = line.Substring(eq + 1).Trim();
-                }
+                Utils.ReadNameValueLines(path, mValues);
                 Logger.Info("Read {0} OEM settings from {1}", mValues.Count, path);
             }
             catch (Exception ex)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
@@ -167,6 +168,23 @@ namespace BrilaLix.hyperDroid.Common
             foreach (string dir in Directory.GetDirectories(srcDir))
             {
                 CopyRecursive(dir, Path.Combine(dstDir, Path.GetFileName(dir)));
+            }
+        }
+
+        /// <summary>
+        /// Adds the Name=Value lines of a settings file to values (later lines win); blank lines,
+        /// lines without a name and # comments are skipped.
+        /// </summary>
+        internal static void ReadNameValueLines(string file, IDictionary<string, string> values)
+        {
+            foreach (string rawLine in File.ReadAllLines(file, Encoding.UTF8))
+            {
+                string line = rawLine.Trim();
+                int eq = line.IndexOf('=');
+                if (!line.StartsWith("#") && eq > 0)
+                {
+                    values[line.Substring(0, eq).Trim()] = line.Substring(eq + 1).Trim();
+                }
             }
         }
 
@@ -497,13 +515,10 @@ namespace BrilaLix.hyperDroid.Common
                     Logger.Error("Could not get the current region: {0}", ex.Message);
                 }
             }
-            if (upgradeParam == "upgrade" && !BSData.ReadCaCodePCodeNCaSelector(out caCode, out pcode, out caSelector))
+            if (upgradeParam == "upgrade")
             {
-                caCode = pcode = caSelector = string.Empty;
+                BSData.ReadCaCodePCodeNCaSelector(out caCode, out pcode, out caSelector);
             }
-            caCode = caCode ?? string.Empty;
-            pcode = pcode ?? string.Empty;
-            caSelector = caSelector ?? string.Empty;
             Logger.Info("country {0}, caCode {1}, pcode {2}, caSelector {3}, extra '{4}'", country, caCode, pcode, caSelector, extraParam);
         }
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.Text;
 using System.Threading;
 using BrilaLix.hyperDroid.Common;
 
@@ -37,14 +36,7 @@ namespace BrilaLix.hyperDroid.Locale
                     continue;
                 }
                 Logger.Info("Loading locale file {0}", file);
-                foreach (string line in File.ReadAllLines(file, Encoding.UTF8))
-                {
-                    int eq = line.IndexOf('=');
-                    if (eq > 0 && !line.TrimStart().StartsWith("#"))
-                    {
-                        strings[line.Substring(0, eq).Trim()] = line.Substring(eq + 1).Trim();
-                    }
-                }
+                Utils.ReadNameValueLines(file, strings);
             }
             lock (sLock)
             {

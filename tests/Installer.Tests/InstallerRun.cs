@@ -32,7 +32,7 @@ namespace Installer.Tests
             Directory.CreateDirectory(Temp);
         }
 
-        private static void CopyTree(string src, string dst)
+        internal static void CopyTree(string src, string dst)
         {
             using (Process cp = Process.Start(new ProcessStartInfo("cp", "-a \"" + src + "\" \"" + dst + "\"") { UseShellExecute = false }))
             {

@@ -27,7 +27,7 @@ namespace Installer.Tests
         {
             Environment.SetEnvironmentVariable("PATH", VmConfigTests.RepoFile("out/tools") + ":" + Environment.GetEnvironmentVariable("PATH"));
             Directory.CreateDirectory(mRoot);
-            Process.Start("cp", "-a \"" + VmConfigTests.RepoFile("out/ProgramFiles") + "\" \"" + InstallDir + "\"").WaitForExit();
+            InstallerRun.CopyTree(VmConfigTests.RepoFile("out/ProgramFiles"), InstallDir);
             VmConfigTests.MakeAndroidBstk(InstallDir, DataDir, false);
             Logger.InitLogAtPath(Path.Combine(mRoot, "Installer.log"), "Test", false);
             RegistryManager.Instance.InstallDir = InstallDir + "\\";
