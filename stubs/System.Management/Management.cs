@@ -124,11 +124,6 @@ namespace System.Management
             return value;
         }
 
-        public PropertyDataCollection Properties
-        {
-            get { return new PropertyDataCollection(props.Select(p => new PropertyData(p.Key, p.Value)).ToList()); }
-        }
-
         /// <summary>Only Win32_Process.GetOwner: args[0] = user, args[1] = domain; returns 0.</summary>
         public object InvokeMethod(string methodName, object[] args)
         {
@@ -150,33 +145,6 @@ namespace System.Management
             args[1] = Environment.MachineName;
             return 0u;
         }
-    }
-
-    public class PropertyDataCollection : IEnumerable
-    {
-        readonly List<PropertyData> items;
-
-        internal PropertyDataCollection(List<PropertyData> items)
-        {
-            this.items = items;
-        }
-
-        public IEnumerator GetEnumerator()
-        {
-            return items.GetEnumerator();
-        }
-    }
-
-    public class PropertyData
-    {
-        internal PropertyData(string name, object value)
-        {
-            Name = name;
-            Value = value;
-        }
-
-        public string Name { get; private set; }
-        public object Value { get; private set; }
     }
 
     /// <summary>The WMI classes answered from this machine.</summary>

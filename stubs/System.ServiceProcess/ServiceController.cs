@@ -67,21 +67,16 @@ namespace System.ServiceProcess
             return list.ToArray();
         }
 
-        /// <summary>The key name of the service; a display name given to the constructor is resolved.</summary>
         public string ServiceName
         {
-            get
-            {
-                string key = FindKey();
-                return key ?? name;
-            }
+            get { return name; }
         }
 
         public ServiceControllerStatus Status
         {
             get
             {
-                if (FindKey() == null)
+                if (!IsRegistered())
                 {
                     throw new InvalidOperationException("Cannot open " + name + " service on computer '.'.",
                         new InvalidOperationException("The specified service does not exist as an installed service"));
@@ -125,34 +120,12 @@ namespace System.ServiceProcess
         {
         }
 
-        /// <summary>The service name: the name given when registered, else the key whose DisplayName it is; null when absent.</summary>
-        string FindKey()
+        bool IsRegistered()
         {
-            using (RegistryKey services = Registry.LocalMachine.OpenSubKey(ServicesKey))
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(ServicesKey + "\\" + name))
             {
-                if (services == null)
-                {
-                    return null;
-                }
-                foreach (string sub in services.GetSubKeyNames())
-                {
-                    if (string.Equals(sub, name, StringComparison.OrdinalIgnoreCase))
-                    {
-                        return name;
-                    }
-                }
-                foreach (string sub in services.GetSubKeyNames())
-                {
-                    using (RegistryKey key = services.OpenSubKey(sub))
-                    {
-                        if (key != null && string.Equals(key.GetValue("DisplayName") as string, name, StringComparison.OrdinalIgnoreCase))
-                        {
-                            return sub;
-                        }
-                    }
-                }
+                return key != null;
             }
-            return null;
         }
     }
 }

@@ -1,9 +1,8 @@
 /*
- * Stand-in for Windows' reg.exe, the EXPORT operation only: writes a registry key and all its
+ * Stand-in for Windows' reg.exe, the EXPORT of an HKLM key only: writes the key and all its
  * subkeys to a .reg file ("Windows Registry Editor Version 5.00", UTF-16LE with BOM, CRLF).
  */
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -11,19 +10,9 @@ using Microsoft.Win32;
 
 static class Reg
 {
-    static readonly Dictionary<string, RegistryKey> Hives = new Dictionary<string, RegistryKey>(StringComparer.OrdinalIgnoreCase)
-    {
-        { "HKLM", Registry.LocalMachine }, { "HKEY_LOCAL_MACHINE", Registry.LocalMachine },
-        { "HKCU", Registry.CurrentUser }, { "HKEY_CURRENT_USER", Registry.CurrentUser },
-        { "HKCR", Registry.ClassesRoot }, { "HKEY_CLASSES_ROOT", Registry.ClassesRoot },
-        { "HKU", Registry.Users }, { "HKEY_USERS", Registry.Users },
-        { "HKCC", Registry.CurrentConfig }, { "HKEY_CURRENT_CONFIG", Registry.CurrentConfig }
-    };
-
     static int Main(string[] args)
     {
-        bool overwrite = args.Length == 4 && args[3].Equals("/y", StringComparison.OrdinalIgnoreCase);
-        if (args.Length < 3 || args.Length > 4 || !args[0].Equals("EXPORT", StringComparison.OrdinalIgnoreCase) || (args.Length == 4 && !overwrite))
+        if (args.Length != 3 || !args[0].Equals("EXPORT", StringComparison.OrdinalIgnoreCase))
         {
             Console.Error.WriteLine("ERROR: Invalid syntax.\r\nType \"REG EXPORT /?\" for usage.");
             return 1;
@@ -31,29 +20,20 @@ static class Reg
         string path = args[1].TrimEnd('\\');
         int slash = path.IndexOf('\\');
         string hive = slash < 0 ? path : path.Substring(0, slash), sub = slash < 0 ? "" : path.Substring(slash + 1);
-        if (!Hives.ContainsKey(hive))
+        if (!hive.Equals("HKLM", StringComparison.OrdinalIgnoreCase) && !hive.Equals("HKEY_LOCAL_MACHINE", StringComparison.OrdinalIgnoreCase))
         {
             Console.Error.WriteLine("ERROR: Invalid key name.\r\nType \"REG EXPORT /?\" for usage.");
             return 1;
         }
-        using (RegistryKey key = sub.Length == 0 ? Hives[hive] : Hives[hive].OpenSubKey(sub))
+        using (RegistryKey key = sub.Length == 0 ? Registry.LocalMachine : Registry.LocalMachine.OpenSubKey(sub))
         {
             if (key == null)
             {
                 Console.Error.WriteLine("ERROR: The system was unable to find the specified registry key or value.");
                 return 1;
             }
-            if (File.Exists(args[2]) && !overwrite)
-            {
-                Console.Write("File {0} already exists. Overwrite (Yes/No)?", args[2]);
-                string answer = Console.ReadLine();
-                if (answer == null || !answer.Trim().StartsWith("y", StringComparison.OrdinalIgnoreCase))
-                {
-                    return 1;
-                }
-            }
             StringBuilder sb = new StringBuilder("Windows Registry Editor Version 5.00\r\n\r\n");
-            Export(key, Hives[hive].Name + (sub.Length == 0 ? "" : "\\" + sub), sb);
+            Export(key, Registry.LocalMachine.Name + (sub.Length == 0 ? "" : "\\" + sub), sb);
             File.WriteAllText(args[2], sb.ToString(), new UnicodeEncoding(false, true));
         }
         Console.WriteLine("The operation completed successfully.");

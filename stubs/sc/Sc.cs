@@ -12,11 +12,11 @@ static class Sc
     const string ServicesKey = @"SYSTEM\CurrentControlSet\Services";
     static readonly Dictionary<string, int> Types = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase)
     {
-        { "kernel", 1 }, { "filesys", 2 }, { "own", 16 }, { "share", 32 }
+        { "kernel", 1 }, { "own", 16 }
     };
     static readonly Dictionary<string, int> Starts = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase)
     {
-        { "boot", 0 }, { "system", 1 }, { "auto", 2 }, { "demand", 3 }, { "disabled", 4 }
+        { "auto", 2 }, { "demand", 3 }
     };
 
     static int Main(string[] args)
@@ -73,7 +73,7 @@ static class Sc
                 key.SetValue("Type", type, RegistryValueKind.DWord);
                 key.SetValue("Start", start, RegistryValueKind.DWord);
                 key.SetValue("ErrorControl", 1, RegistryValueKind.DWord);
-                key.SetValue("ImagePath", type <= 2 ? @"\??\" + binPath : binPath, RegistryValueKind.ExpandString);
+                key.SetValue("ImagePath", type == 1 ? @"\??\" + binPath : binPath, RegistryValueKind.ExpandString);
                 key.SetValue("DisplayName", display, RegistryValueKind.String);
             }
         }
