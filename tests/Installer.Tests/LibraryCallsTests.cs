@@ -110,6 +110,34 @@ namespace Installer.Tests
         }
 
         [Fact]
+        public void ImportRegistriesRestoresAnExportedKeyWithItsValueKinds()
+        {
+            string regFile = Path.Combine(mRoot, "Imported.reg");
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\BrilaLix\Imported"))
+            {
+                key.SetValue("Answer", "forty-two");
+                key.SetValue("Count", 42);
+                key.SetValue("Names", new[] { "Android", "Android_1" });
+                key.SetValue("Path", @"%ProgramData%\BrilaLix", RegistryValueKind.ExpandString);
+                key.Flush();
+            }
+            Assert.Equal(0, Utils.RunCmd("reg.exe", @"EXPORT HKLM\Software\BrilaLix\Imported """ + regFile + "\""));
+            Registry.LocalMachine.DeleteSubKeyTree(@"Software\BrilaLix\Imported");
+
+            InstallerUtils.ImportRegistries(regFile);
+
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\BrilaLix\Imported"))
+            {
+                Assert.Equal("forty-two", key.GetValue("Answer"));
+                Assert.Equal(RegistryValueKind.DWord, key.GetValueKind("Count"));
+                Assert.Equal(42, key.GetValue("Count"));
+                Assert.Equal(new[] { "Android", "Android_1" }, key.GetValue("Names"));
+                Assert.Equal(RegistryValueKind.ExpandString, key.GetValueKind("Path"));
+                Assert.Equal(@"%ProgramData%\BrilaLix", key.GetValue("Path", null, RegistryValueOptions.DoNotExpandEnvironmentNames));
+            }
+        }
+
+        [Fact]
         public void SystemInfoStatsArePostedToTheRegistryHost()
         {
             int port = 18000 + new Random().Next(2000);
