@@ -149,7 +149,7 @@ namespace BrilaLix.hyperDroid.Installer
                 // Else we would allow default built-in custom dpi algorithm to be applied
                 if (!String.IsNullOrEmpty(Oem.Instance.CustomDPI))
                 {
-                    accessString = string.Format("{0} DPI={1}", accessString, mDefaultDPI);
+                    accessString = string.Format("{0} DPI={1}", accessString, Oem.Instance.CustomDPI);
                 }
 
                 accessString = string.Format("{0} GlTransport=3", accessString);
@@ -384,7 +384,7 @@ namespace BrilaLix.hyperDroid.Installer
             using (RegistryKey exeKey = Registry.ClassesRoot.CreateSubKey(Apk_File_Type + @"\Shell\open\command"))
             {
                 string exeFullName = Path.Combine(installerProperties.InstallDir, Strings.EMUALTOR_NAME + "HD-ApkHandler.exe");
-                string value = string.Format("{0} \"%1\"", exeFullName);
+                string value = string.Format("\"{0}\" \"%1\"", exeFullName);
                 exeKey.SetValue(null, value);
             }
             Logger.Info("SetApkHanderOpenWithRegistry end");

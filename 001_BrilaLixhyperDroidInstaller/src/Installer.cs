@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Security;
 using System.Runtime.InteropServices;
@@ -29,11 +30,13 @@ namespace BrilaLix.hyperDroid.Installer
         {
             string vmName = "";
             InstallerProperties installerProperties = new InstallerProperties();
-            if (args != null && args.Length > 0)
+            int frontendPort, agentPort;
+            if (args != null && args.Length > 2 && int.TryParse(args[1], out frontendPort) && int.TryParse(args[2], out agentPort))
             {
                 installerProperties.Title = args[0];
-                installerProperties.FrontendPort = int.Parse(args[1]);
-                installerProperties.AgentPort = int.Parse(args[2]);
+                installerProperties.FrontendPort = frontendPort;
+                installerProperties.AgentPort = agentPort;
+                args = args.Skip(3).ToArray();
             }
             else
             {

@@ -1,4 +1,5 @@
 using System.Xml.Serialization;
+using BrilaLix.hyperDroid.InstallerUtils;
 
 namespace BrilaLix.hyperDroid.Installer
 {
@@ -6,7 +7,7 @@ namespace BrilaLix.hyperDroid.Installer
 	public class MediaRegistry
 	{
 		[XmlElement(ElementName = "HardDisks", Namespace="http://www.innotek.de/VirtualBox-settings")]
-		public string HardDisks { get; set; }
+		public HardDisks HardDisks { get; set; }
                                                                                       
 		[XmlElement(ElementName = "DVDImages", Namespace="http://www.innotek.de/VirtualBox-settings")]                                                                                    
 		public string DVDImages { get; set; }

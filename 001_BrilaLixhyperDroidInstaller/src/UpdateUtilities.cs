@@ -200,10 +200,10 @@ namespace BrilaLix.hyperDroid.Installer
                 {
                     for (int j = 0; j < hardDisksRegOld.Count; j++)
                     {
-                        if ((hardDisksRegOld[j].Location == "Data.vdi") || (hardDisksRegOld[j].Location == "SDCard.vdi"))
+                        if (hardDisksRegOld[j].Location == hardDisksReg[i].Location)
                         {
-                            hardDisksReg.RemoveAt(i);
-                            hardDisksReg.Add(hardDisksRegOld[j]);
+                            hardDisksReg[i] = hardDisksRegOld[j];
+                            break;
                         }
                     }
                 }
@@ -220,10 +220,10 @@ namespace BrilaLix.hyperDroid.Installer
                     List<AttachedDevice> attachedDevicesOld = storageControllersOld[1].AttachedDevice;
                     for (int j = 0; j < attachedDevicesOld.Count; j++)
                     {
-                        if (attachedDevicesOld[j].Port == "1" || attachedDevicesOld[j].Port == "2")
+                        if (attachedDevicesOld[j].Port == attachedDevices[i].Port)
                         {
-                            attachedDevices.RemoveAt(i);
-                            attachedDevices.Add(attachedDevicesOld[j]);
+                            attachedDevices[i] = attachedDevicesOld[j];
+                            break;
                         }
                     }
                 }

@@ -27,6 +27,8 @@ namespace BrilaLix.hyperDroid.InstallerUtils
 		/// </summary>
 		InstallerProperties installerProperties;
 
+		private const int SERVICE_STOP_TIMEOUT_SECONDS = 30;
+
 		public BrilalixServices(InstallerProperties installerProperties)
 		{
 			this.installerProperties = installerProperties;
@@ -67,10 +69,12 @@ namespace BrilaLix.hyperDroid.InstallerUtils
 				// catch returns null.
 				string registryPathBase = "system\\CurrentControlSet\\services";
 				string path = Path.Combine(registryPathBase, serviceName);
-				RegistryKey rkDriverService = Registry.LocalMachine.OpenSubKey(path);
-				string currentServiceImagePath = (string)rkDriverService.GetValue("ImagePath");
+				using (RegistryKey rkDriverService = Registry.LocalMachine.OpenSubKey(path))
+				{
+					string currentServiceImagePath = (string)rkDriverService.GetValue("ImagePath");
 
-				return currentServiceImagePath;
+					return currentServiceImagePath;
+				}
 			}
 			catch(Exception ex)
 			{
@@ -151,13 +155,13 @@ namespace BrilaLix.hyperDroid.InstallerUtils
                 int reason = 0;
                 try
                 {
-                    // An exception here leaves reason at 0, so it is only logged and the method
-                    // still returns 0.
+                    // An exception here is logged and reported as a failure of the plus driver.
                     reason = InstallPlusDriver(installDir, dataDir, devices);
                 }
                 catch (Exception ex)
                 {
                     Logger.Error("Error in plus deployment production... Err : " + ex.Message);
+                    reason = (int)InstallerCodes.Installer_Driver_PlusInstallFailure;
                 }
 				
 				Logger.Info("legacy reason : " + reason);
@@ -204,8 +208,8 @@ namespace BrilaLix.hyperDroid.InstallerUtils
 
 		/// <summary>
 		/// Reads dataDir\Manager\BstkGlobal.xml.in and writes BstkGlobal.xml beside it. The output
-		/// is plain text and is not parsed or XML-escaped. Returns false if either the read or the
-		/// write fails.
+		/// is plain text and is not parsed; the data folder is XML-escaped. Returns false if either
+		/// the read or the write fails.
 		/// </summary>
 		public bool InstallVirtualBoxConfig(string dataDir)
 		{
@@ -231,7 +235,7 @@ namespace BrilaLix.hyperDroid.InstallerUtils
 			}
 			string temp = tempContents;
 			//Replacing the required strings as per machine
-			temp = temp.Replace("@@USER_DEFINED_DIR@@", dataDir + "\\");
+			temp = temp.Replace("@@USER_DEFINED_DIR@@", SecurityElement.Escape(dataDir + "\\"));
 			try
 			{
 				using (StreamWriter sw = new StreamWriter(destFile))
@@ -535,27 +539,29 @@ namespace BrilaLix.hyperDroid.InstallerUtils
 			Logger.Info("StopService start for service {0}", serviceName);
 			// Reading Status for a name that is not registered throws outside the try below, so
 			// that exception reaches the caller.
-			ServiceController svc = new ServiceController(serviceName);
-			if (svc.Status == ServiceControllerStatus.Stopped || svc.Status == ServiceControllerStatus.StopPending)
+			using (ServiceController svc = new ServiceController(serviceName))
 			{
-				// WaitForStatus without a timeout blocks until the service reaches Stopped.
-				svc.WaitForStatus(ServiceControllerStatus.Stopped);
-				Logger.Info("Service {0} already stopped", serviceName);
-				Logger.Info("StopService end");
-				return;
-			}
-			try
-			{
-				Logger.Info("Service is running , stoping the service {0} now", serviceName);
-				svc.Stop();
-				svc.WaitForStatus(ServiceControllerStatus.Stopped);
-                Logger.Info("Service stopped successfully");
-				Logger.Info("StopService end");
-			}
-			catch(Exception ex)
-			{
-				Logger.Error("got exception when stopping service {0} err:{1}", serviceName, ex.ToString());
-				Logger.Info("StopService end");
+				if (svc.Status == ServiceControllerStatus.Stopped || svc.Status == ServiceControllerStatus.StopPending)
+				{
+					// WaitForStatus throws when the service has not reached Stopped within the timeout.
+					svc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(SERVICE_STOP_TIMEOUT_SECONDS));
+					Logger.Info("Service {0} already stopped", serviceName);
+					Logger.Info("StopService end");
+					return;
+				}
+				try
+				{
+					Logger.Info("Service is running , stoping the service {0} now", serviceName);
+					svc.Stop();
+					svc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(SERVICE_STOP_TIMEOUT_SECONDS));
+					Logger.Info("Service stopped successfully");
+					Logger.Info("StopService end");
+				}
+				catch(Exception ex)
+				{
+					Logger.Error("got exception when stopping service {0} err:{1}", serviceName, ex.ToString());
+					Logger.Info("StopService end");
+				}
 			}
 		}
 
@@ -597,18 +603,20 @@ namespace BrilaLix.hyperDroid.InstallerUtils
 				Logger.Info("checking for marked for deletion flag in service {0}", serviceName);
 				string registryPathBase = "system\\CurrentControlSet\\services";
 				string path = Path.Combine(registryPathBase, serviceName);
-				RegistryKey rkDriverService = Registry.LocalMachine.OpenSubKey(path);
-				if (rkDriverService != null)
+				using (RegistryKey rkDriverService = Registry.LocalMachine.OpenSubKey(path))
 				{
-					// DeleteFlag = 1 is how the service control manager marks a service to be
-					// deleted once its handles close. A missing value defaults to 0, a missing key
-					// skips the check, and a non-int value throws on the cast, so all three yield
-					// false.
-					int deleteFlag = (int)rkDriverService.GetValue("DeleteFlag", 0);
-					if (deleteFlag == 1)
+					if (rkDriverService != null)
 					{
-						Logger.Info("the  service {0} has been marked for deletion, returning", serviceName);
-						return true;
+						// DeleteFlag = 1 is how the service control manager marks a service to be
+						// deleted once its handles close. A missing value defaults to 0, a missing key
+						// skips the check, and a non-int value throws on the cast, so all three yield
+						// false.
+						int deleteFlag = (int)rkDriverService.GetValue("DeleteFlag", 0);
+						if (deleteFlag == 1)
+						{
+							Logger.Info("the  service {0} has been marked for deletion, returning", serviceName);
+							return true;
+						}
 					}
 				}
 			}

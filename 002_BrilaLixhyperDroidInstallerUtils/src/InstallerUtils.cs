@@ -103,7 +103,7 @@ namespace BrilaLix.hyperDroid.InstallerUtils
             }
             catch (Exception ex)
             {
-                Logger.Error("Caught exception when doing hd-quit err : ", ex.ToString());
+                Logger.Error("Caught exception when doing hd-quit err : {0}", ex.ToString());
                 Logger.Info("QuitBrilalix end, returning false");
                 rc = false;
             }
@@ -218,7 +218,11 @@ namespace BrilaLix.hyperDroid.InstallerUtils
             {
                 try
                 {
-                    parentKey.DeleteSubKeyTree(newKeyName);
+                    // The backup is kept when the restore failed, so that it is not lost.
+                    if (rc)
+                    {
+                        parentKey.DeleteSubKeyTree(newKeyName);
+                    }
                 }
                 catch (Exception)
                 {
@@ -262,34 +266,41 @@ namespace BrilaLix.hyperDroid.InstallerUtils
                 "BrilaLixGameManager\\Preferences", true);
             try
             {
-                RegistryKey oldConfDetailsKey =  Registry.LocalMachine.OpenSubKey(
-                oldBaseKeyPath + ".old\\Config", true);
-                if (oldConfDetailsKey != null)
+                using (RegistryKey oldConfDetailsKey =  Registry.LocalMachine.OpenSubKey(
+                oldBaseKeyPath + ".old\\Config", true))
                 {
-                    RegistryManager.Instance.IsIncludeMachineGUID =
-                        ((int)oldConfDetailsKey.GetValue("IsIncludeMachineGUID", 1) == 1);
-                    RegistryManager.Instance.SystemGuid = (string)oldConfDetailsKey.GetValue(
-                        "SYSTEM_GUID", "");
+                    if (oldConfDetailsKey != null)
+                    {
+                        RegistryManager.Instance.IsIncludeMachineGUID =
+                            ((int)oldConfDetailsKey.GetValue("IsIncludeMachineGUID", 1) == 1);
+                        RegistryManager.Instance.SystemGuid = (string)oldConfDetailsKey.GetValue(
+                            "SYSTEM_GUID", "");
+                    }
                 }
                 for (int i = 0; i < RegistryManager.Instance.VmList.Length; i++)
                 {
                     string vmName = RegistryManager.Instance.VmList[i];
                     string vmConfigKey = oldBaseKeyPath + ".old" + @"\Guests\" + vmName + @"\Config";
                     string vmFBConfigKey = oldBaseKeyPath + ".old" + @"\Guests\" + vmName + @"\FrameBuffer\0";
-                    RegistryManager.Instance.mVmKeys[vmName].VCPUs = (int)Registry.LocalMachine.OpenSubKey(
-                        vmConfigKey, true).GetValue("VCPUs", 2);
+                    using (RegistryKey vmConfig = Registry.LocalMachine.OpenSubKey(vmConfigKey, true))
+                    using (RegistryKey vmFBConfig = Registry.LocalMachine.OpenSubKey(vmFBConfigKey, true))
+                    {
+                        // A VM whose old keys are missing keeps its new values; the other VMs are still restored.
+                        if (vmConfig != null)
+                        {
+                            RegistryManager.Instance.mVmKeys[vmName].VCPUs = (int)vmConfig.GetValue("VCPUs", 2);
 
-                    RegistryManager.Instance.mVmKeys[vmName].DisplayName = (String)Registry.LocalMachine.OpenSubKey(
-                        vmConfigKey, true).GetValue("DisplayName", string.Empty);
+                            RegistryManager.Instance.mVmKeys[vmName].DisplayName = (String)vmConfig.GetValue("DisplayName", string.Empty);
 
-                    RegistryManager.Instance.mVmKeys[vmName].GlRenderMode = (int)Registry.LocalMachine.OpenSubKey(
-                        vmConfigKey, true).GetValue("GlRenderMode", -1);
+                            RegistryManager.Instance.mVmKeys[vmName].GlRenderMode = (int)vmConfig.GetValue("GlRenderMode", -1);
+                        }
+                        if (vmFBConfig != null)
+                        {
+                            RegistryManager.Instance.mVmKeys[vmName].GuestWidth = (Int32)vmFBConfig.GetValue("GuestWidth", 0);
 
-                    RegistryManager.Instance.mVmKeys[vmName].GuestWidth = (Int32)Registry.LocalMachine.OpenSubKey(
-                        vmFBConfigKey, true).GetValue("GuestWidth", 0);
-
-                    RegistryManager.Instance.mVmKeys[vmName].GuestHeight = (Int32)Registry.LocalMachine.OpenSubKey(
-                        vmFBConfigKey, true).GetValue("GuestHeight", 0);
+                            RegistryManager.Instance.mVmKeys[vmName].GuestHeight = (Int32)vmFBConfig.GetValue("GuestHeight", 0);
+                        }
+                    }
 
                     if (oldConfigKey != null)
                     {
@@ -300,6 +311,13 @@ namespace BrilaLix.hyperDroid.InstallerUtils
             catch (Exception ex)
             {
                 Logger.Error("Error Occured while getting vm list, Err: {0}", ex.ToString());
+            }
+            finally
+            {
+                if (oldConfigKey != null)
+                {
+                    oldConfigKey.Close();
+                }
             }
         }
 
@@ -352,9 +370,11 @@ namespace BrilaLix.hyperDroid.InstallerUtils
 
         private static void CopyKey(RegistryKey parentKey, string keyNameToCopy, string newKeyName, bool isWithFullAccess)
         {
-            RegistryKey destinationKey = parentKey.CreateSubKey(newKeyName);
-            RegistryKey sourceKey = parentKey.OpenSubKey(keyNameToCopy);
-            RecurseCopyKey(sourceKey, destinationKey, isWithFullAccess);
+            using (RegistryKey destinationKey = parentKey.CreateSubKey(newKeyName))
+            using (RegistryKey sourceKey = parentKey.OpenSubKey(keyNameToCopy))
+            {
+                RecurseCopyKey(sourceKey, destinationKey, isWithFullAccess);
+            }
         }
 
         private static void RecurseCopyKey(RegistryKey sourceKey, RegistryKey destinationKey, bool isWithFullAccess)
@@ -373,9 +393,11 @@ namespace BrilaLix.hyperDroid.InstallerUtils
             }
             foreach (string subKeyName in sourceKey.GetSubKeyNames())
             {
-                RegistryKey sourceSubKey = sourceKey.OpenSubKey(subKeyName);
-                RegistryKey destSubKey = destinationKey.CreateSubKey(subKeyName);
-                RecurseCopyKey(sourceSubKey, destSubKey, true);
+                using (RegistryKey sourceSubKey = sourceKey.OpenSubKey(subKeyName))
+                using (RegistryKey destSubKey = destinationKey.CreateSubKey(subKeyName))
+                {
+                    RecurseCopyKey(sourceSubKey, destSubKey, true);
+                }
             }
         }
 
@@ -817,7 +839,7 @@ namespace BrilaLix.hyperDroid.InstallerUtils
                     {
                         if (File.Exists(destFile))
                         {
-                            File.SetAttributes(file, FileAttributes.Normal);
+                            File.SetAttributes(destFile, FileAttributes.Normal);
                             File.Delete(destFile);
                         }
                         File.Move(file, destFile);
@@ -1220,10 +1242,10 @@ namespace BrilaLix.hyperDroid.InstallerUtils
 
             Directory.CreateDirectory(dstDir);
 
-            String[] dirs = Directory.GetDirectories(srcDir);
+            String[] dirs = Directory.GetDirectories(srcDir, "*", SearchOption.AllDirectories);
             foreach (String dir in dirs)
             {
-                String dstDir1 = dstDir + "\\" + InstallerUtils.GetDir(dir);
+                String dstDir1 = dstDir + "\\" + dir.Substring(srcDir.Length).TrimStart('\\', '/');
 
                 Directory.CreateDirectory(dstDir1);
 
@@ -1263,7 +1285,7 @@ namespace BrilaLix.hyperDroid.InstallerUtils
                     }
                 }
 
-                if (deleteAfterCopy)
+                if (deleteAfterCopy && retVal)
                 {
                     Logger.Info("Deleting folder: " + srcDir);
                     try
@@ -1417,7 +1439,7 @@ namespace BrilaLix.hyperDroid.InstallerUtils
 
             bool isChinaOem = Oem.Instance.IsStreamWindowEnabled;
 
-            double screenWidth = 0;
+            double screenWidth = GetSystemMetrics(SM_CXSCREEN);
             //atleast mine, in laptops there is 55, in desktops there is 57
             windowWidth = ((int)(screenWidth - 57) / (16) * 16);
 

@@ -78,6 +78,7 @@ namespace BrilaLix.hyperDroid.InstallerUtils
                 RegistryKey instRegKey = Registry.CurrentUser.OpenSubKey(Strings.RegistryBaseKey);
                 if (instRegKey != null)
                 {
+                    instRegKey.Close();
                     Registry.CurrentUser.DeleteSubKeyTree(Strings.RegistryBaseKey);
                 }
             }
@@ -207,8 +208,9 @@ namespace BrilaLix.hyperDroid.InstallerUtils
             {
                 // Only UnauthorizedAccessException counts as a failure; any other exception from
                 // File.Create propagates out of PerformPreInstallChecks. The stream is closed at
-                // once so no handle stays open.
+                // once so no handle stays open, and the probe file is deleted.
                 File.Create(tempFilePath).Close();
+                File.Delete(tempFilePath);
             }
             catch (UnauthorizedAccessException e)
             {

@@ -94,14 +94,6 @@ namespace System.ServiceProcess
             }
         }
 
-        public void WaitForStatus(ServiceControllerStatus desiredStatus)
-        {
-            while (Status != desiredStatus)
-            {
-                Thread.Sleep(250);
-            }
-        }
-
         public void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout)
         {
             DateTime end = DateTime.UtcNow + timeout;

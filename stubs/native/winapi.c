@@ -5,6 +5,7 @@
  * functions the installer reaches. Strings of CharSet.Auto / Ansi imports arrive as UTF-8 under
  * Mono, those of CharSet.Unicode imports as UTF-16.
  */
+#include <dlfcn.h>
 #include <errno.h>
 #include <stdint.h>
 #include <stdio.h>
@@ -26,6 +27,29 @@ void *FindWindowA(const char *className, const char *windowName) { return NULL; 
 intptr_t SendMessage(void *hwnd, unsigned int msg, intptr_t wParam, intptr_t lParam) { return 0; }
 intptr_t SendMessageA(void *hwnd, unsigned int msg, intptr_t wParam, intptr_t lParam) { return 0; }
 int SHChangeNotify(int eventId, int flags, void *item1, void *item2) { return 0; }
+
+/* SM_CXSCREEN / SM_CYSCREEN: the size of the X display's default screen (Xvfb under the start
+ * command and the tests); 0, as Windows answers a failed query, where no display can be opened. */
+int GetSystemMetrics(int which)
+{
+    void *x11 = dlopen("libX11.so.6", RTLD_LAZY);
+    if (!x11 || (which != 0 && which != 1))
+    {
+        return 0;
+    }
+    void *(*open_display)(const char *) = (void *(*)(const char *))dlsym(x11, "XOpenDisplay");
+    int (*default_screen)(void *) = (int (*)(void *))dlsym(x11, "XDefaultScreen");
+    int (*size)(void *, int) = (int (*)(void *, int))dlsym(x11, which == 0 ? "XDisplayWidth" : "XDisplayHeight");
+    int (*close_display)(void *) = (int (*)(void *))dlsym(x11, "XCloseDisplay");
+    void *display = open_display(NULL);
+    if (!display)
+    {
+        return 0;
+    }
+    int pixels = size(display, default_screen(display));
+    close_display(display);
+    return pixels;
+}
 
 static void make_dirs(char *path)
 {

@@ -40,6 +40,7 @@ namespace Installer.Tests
         {
             Process.Start("pkill", "-f \"" + mRoot + "\"").WaitForExit();
             Registry.LocalMachine.DeleteSubKeyTree(@"Software\BrilaLix", false);
+            Registry.LocalMachine.DeleteSubKeyTree(@"Software\BrilaLix.old", false);
             Registry.LocalMachine.DeleteSubKeyTree(@"SYSTEM\CurrentControlSet\Services\" + Strings.BstLogRotatorServiceName, false);
             Directory.Delete(mRoot, true);
         }
@@ -138,6 +139,33 @@ namespace Installer.Tests
         }
 
         [Fact]
+        public void BackUpRegistryValueTakesTheOldSettingsOfEachVmThatHasThem()
+        {
+            RegistryManager.Instance.VmList = new[] { "Android", "Android_1" };
+            RegistryManager.Instance.ReInit(null);
+            using (RegistryKey old = Registry.LocalMachine.CreateSubKey(@"Software\BrilaLix.old\Guests\Android_1\Config"))
+            {
+                old.SetValue("VCPUs", 4);
+            }
+
+            InstallerUtils.BackUpRegistryValue(RegistryManager.Instance.BaseKeyPath, DataDir);
+
+            Assert.Equal(4, RegistryManager.Instance.mVmKeys["Android_1"].VCPUs);
+        }
+
+        [Fact]
+        public void CopyDirMovesFoldersNestedAtAnyDepth()
+        {
+            string src = Path.Combine(mRoot, "Src"), dst = Path.Combine(mRoot, "Dst");
+            Directory.CreateDirectory(Path.Combine(src, "a", "b"));
+            File.WriteAllText(Path.Combine(src, "a", "b", "deep.txt"), "deep");
+
+            Assert.True(InstallerUtils.CopyDir(src, dst, true));
+            Assert.Equal("deep", File.ReadAllText(Path.Combine(dst, "a", "b", "deep.txt")));
+            Assert.False(Directory.Exists(src));
+        }
+
+        [Fact]
         public void SystemInfoStatsArePostedToTheRegistryHost()
         {
             int port = 18000 + new Random().Next(2000);
@@ -163,6 +191,8 @@ namespace Installer.Tests
                 Assert.True(received.Wait(30000));
                 Assert.Contains("GlRenderer=llvmpipe", received.Result);
                 Assert.Contains("BrilaLixVersion=2.53.68.8724", received.Result);
+                int width = (System.Windows.Forms.Screen.PrimaryScreen.Bounds.Width - 57) / 16 * 16;
+                Assert.Contains("BrilaLixResolution=" + width + "x" + width / 16 * 9, received.Result);
                 Assert.True(props.IsSystemInfoStatsSent);
             }
         }

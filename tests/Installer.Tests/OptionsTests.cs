@@ -32,6 +32,13 @@ namespace Installer.Tests
 
                 Assert.False(InstallerRun.IsRunning(Path.Combine(run.InstallDir, "BrilaLix.exe")));
             }
+            using (var run = new InstallerRun())
+            {
+                Assert.Equal(0, run.Run("/s"));
+
+                Assert.Equal("4591", run.Hklm(Config, "FrontendServerPort"));
+                Assert.False(InstallerRun.IsRunning(Path.Combine(run.InstallDir, "BrilaLix.exe")));
+            }
         }
 
         [Fact]
@@ -71,6 +78,17 @@ namespace Installer.Tests
                 Assert.Null(run.Hklm(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\BrilaLix"));
                 Assert.Null(run.Value("CurrentUser", @"Software\Microsoft\Windows\CurrentVersion\Run", "BrilaLix Agent"));
                 Assert.NotNull(run.Hklm(@"Software\BrilaLix", "Version"));
+            }
+            using (var run = new InstallerRun())
+            {
+                File.WriteAllText(Path.Combine(run.DataDir, "Oem.cfg"), "IsInstallationForBGP=true\n");
+                string engine = Path.Combine(run.Root, "Engine"), data = Path.Combine(run.Root, "Data");
+
+                Assert.Equal(0, run.Run("MyTitle", "4600", "5600", engine, data, "/s"));
+
+                Assert.Equal(engine + "\\", run.Hklm(@"Software\BrilaLix", "InstallDir"));
+                Assert.Equal(data + "\\", run.Hklm(@"Software\BrilaLix", "DataDir"));
+                Assert.True(File.Exists(Path.Combine(data, "Android", "Android.bstk")));
             }
         }
 

@@ -83,6 +83,14 @@ namespace Installer.Tests
                 Directory.CreateDirectory(Path.Combine(props.BackupDataDir, "Manager"));
                 File.WriteAllText(Path.Combine(props.BackupDataDir, "Manager", "BstkGlobal.xml"), "<VirtualBox/>");
                 string newBstk = VmConfigTests.MakeAndroidBstk(props.InstallDir, props.DataDir, false);
+                XDocument template = XDocument.Load(newBstk);
+                foreach (XElement last in new[] { template.Descendants(Ns + "HardDisk").Last(), template.Descendants(Ns + "AttachedDevice").Last() })
+                {
+                    XElement before = last.ElementsBeforeSelf().Last();
+                    last.Remove();
+                    before.AddBeforeSelf(last);
+                }
+                File.WriteAllText(newBstk, template.ToString());
                 Directory.CreateDirectory(Path.Combine(props.DataDir, "Manager"));
 
                 Assert.True(new UpgradeWithLatestBstkFileStructure().HandleUpgrade(props));
@@ -95,6 +103,12 @@ namespace Installer.Tests
                     bstk.Descendants(Ns + "HardDisk").Select(d => d.Attribute("uuid").Value.Substring(25, 12)).OrderBy(u => u));
                 Assert.Equal("old data", File.ReadAllText(Path.Combine(props.DataDir, "Android", "Data.vdi")));
                 Assert.Equal("<VirtualBox/>", File.ReadAllText(Path.Combine(props.DataDir, "Manager", "BstkGlobal.xml")).Trim('\uFEFF'));
+
+                File.Delete(Path.Combine(props.BackupDataDir, "Manager", "BstkGlobal.xml"));
+                File.WriteAllText(Path.Combine(props.DataDir, "Manager", "BstkGlobal.xml.in"), File.ReadAllText(VmConfigTests.RepoFile("stubs/payload/ProgramData/Manager/BstkGlobal.xml.in"))
+                    .Replace("<HardDisks>", @"<HardDisks><HardDisk uuid=""{0b6a1c2e-6f1d-4c55-8d0a-9e3f7a210002}"" location=""@@USER_DEFINED_DIR@@Android\Data.vdi"" format=""VDI"" type=""Normal""/>"));
+                Assert.True(new UpgradeWithLatestBstkFileStructure().HandleUpgrade(props));
+                Assert.Single(XDocument.Load(Path.Combine(props.DataDir, "Manager", "BstkGlobal.xml")).Descendants(Ns + "HardDisk"));
 
                 File.Delete(oldBstk);
                 Assert.False(new UpgradeWithLatestBstkFileStructure().HandleUpgrade(props));
