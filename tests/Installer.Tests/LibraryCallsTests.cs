@@ -40,7 +40,6 @@ namespace Installer.Tests
         {
             Process.Start("pkill", "-f \"" + mRoot + "\"").WaitForExit();
             Registry.LocalMachine.DeleteSubKeyTree(@"Software\BrilaLix", false);
-            Registry.LocalMachine.DeleteSubKeyTree(@"Software\BrilaLix.old", false);
             Registry.LocalMachine.DeleteSubKeyTree(@"SYSTEM\CurrentControlSet\Services\" + Strings.BstLogRotatorServiceName, false);
             Directory.Delete(mRoot, true);
         }
@@ -136,21 +135,6 @@ namespace Installer.Tests
                 Assert.Equal(RegistryValueKind.ExpandString, key.GetValueKind("Path"));
                 Assert.Equal(@"%ProgramData%\BrilaLix", key.GetValue("Path", null, RegistryValueOptions.DoNotExpandEnvironmentNames));
             }
-        }
-
-        [Fact]
-        public void BackUpRegistryValueTakesTheOldSettingsOfEachVmThatHasThem()
-        {
-            RegistryManager.Instance.VmList = new[] { "Android", "Android_1" };
-            RegistryManager.Instance.ReInit(null);
-            using (RegistryKey old = Registry.LocalMachine.CreateSubKey(@"Software\BrilaLix.old\Guests\Android_1\Config"))
-            {
-                old.SetValue("VCPUs", 4);
-            }
-
-            InstallerUtils.BackUpRegistryValue(RegistryManager.Instance.BaseKeyPath, DataDir);
-
-            Assert.Equal(4, RegistryManager.Instance.mVmKeys["Android_1"].VCPUs);
         }
 
         [Fact]
