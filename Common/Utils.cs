@@ -18,7 +18,7 @@ namespace BrilaLix.hyperDroid.Common
     /// </summary>
     public static class Utils
     {
-        private const int SERVICE_STOP_TIMEOUT_SECONDS = 30;
+        public const int SERVICE_STOP_TIMEOUT_SECONDS = 30;
         private const int PROC_KILL_TIMEOUT = 10000;
         private const int DEFAULT_WIDTH = 960;
         private const int DEFAULT_HEIGHT = 540;

@@ -19,7 +19,6 @@ namespace BrilaLix.hyperDroid.Installer
 
         int mDefaultWidth = 540;
         int mDefaultHeight = 960;
-        int mDefaultDPI = 240; // 160 * (1080 / 720)
 
         public CreateBrilalixRegistry(InstallerProperties installerProperties)
         {

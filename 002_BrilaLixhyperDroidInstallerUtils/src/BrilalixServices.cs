@@ -27,8 +27,6 @@ namespace BrilaLix.hyperDroid.InstallerUtils
 		/// </summary>
 		InstallerProperties installerProperties;
 
-		private const int SERVICE_STOP_TIMEOUT_SECONDS = 30;
-
 		public BrilalixServices(InstallerProperties installerProperties)
 		{
 			this.installerProperties = installerProperties;
@@ -544,7 +542,7 @@ namespace BrilaLix.hyperDroid.InstallerUtils
 				if (svc.Status == ServiceControllerStatus.Stopped || svc.Status == ServiceControllerStatus.StopPending)
 				{
 					// WaitForStatus throws when the service has not reached Stopped within the timeout.
-					svc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(SERVICE_STOP_TIMEOUT_SECONDS));
+					svc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(Utils.SERVICE_STOP_TIMEOUT_SECONDS));
 					Logger.Info("Service {0} already stopped", serviceName);
 					Logger.Info("StopService end");
 					return;
@@ -553,7 +551,7 @@ namespace BrilaLix.hyperDroid.InstallerUtils
 				{
 					Logger.Info("Service is running , stoping the service {0} now", serviceName);
 					svc.Stop();
-					svc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(SERVICE_STOP_TIMEOUT_SECONDS));
+					svc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(Utils.SERVICE_STOP_TIMEOUT_SECONDS));
 					Logger.Info("Service stopped successfully");
 					Logger.Info("StopService end");
 				}
