@@ -69,15 +69,14 @@ namespace BrilaLix.hyperDroid.Installer
                 }
 
                 RegistryManager.Instance.SystemInfoStats2 = 1; /* SEND ONLY SINGLE SYSTEM INFO ON INSTALLATION */
-                RegistryManager.Instance.SystemStats = installerProperties.IsSystemInfoStatsSent == true ? 1 : 0;
+                RegistryManager.Instance.SystemStats = installerProperties.IsSystemInfoStatsSent ? 1 : 0;
                 RegistryManager.Instance.Oem = Oem.Instance.OEM;
                 RegistryManager.Instance.VmList = installerProperties.VmList; /* BACKEND READS VM 0 */
 
                 RegistryManager.Instance.GlLegacyTransportConfig = (int)GlLegacyTransportConfigType.HostMemory;
                 RegistryManager.Instance.GlPlusTransportConfig = (int)GlPlusTransportConfigType.AHardwareBufferPreferred;
 
-                int checkStatus = this.IsSendBotsCheckStats();
-                RegistryManager.Instance.SendBotsCheckStats = checkStatus;
+                RegistryManager.Instance.SendBotsCheckStats = IsSendBotsCheckStats();
                 RegistryManager.Instance.CurrentEngine = EngineState.NotRunning.ToString();
                 Logger.Info("Setting engine preference to {0}", Oem.Instance.EnginePreference);
                 RegistryManager.Instance.EnginePreference = Oem.Instance.EnginePreference;
@@ -98,7 +97,7 @@ namespace BrilaLix.hyperDroid.Installer
 
 
                 /* VM COMMON KEYS ------------------------------------------------------------*/
-                string accessString = "ROOT=/dev/sda1 SRC=/android DATA=/dev/sdb1 SDCARD=/dev/sdc1 PREBUNDLEDAPPSFS=/dev/sdd1 armApps=true HOST=WIN bstandroidport=9999 GlMode=1";
+                string bootParameters = "ROOT=/dev/sda1 SRC=/android DATA=/dev/sdb1 SDCARD=/dev/sdc1 PREBUNDLEDAPPSFS=/dev/sdd1 armApps=true HOST=WIN bstandroidport=9999 GlMode=1";
                 string armSwitch = "true";
 
                 string lang = System.Globalization.CultureInfo.CurrentCulture.Name;
@@ -118,53 +117,52 @@ namespace BrilaLix.hyperDroid.Installer
                 Utils.GetCodesAndCountryInfo(out caCode, out pcode, out country, out caSelector, out noDroidG, lang, upgradeParam, extraParam);
 
                 /* Initrd commandline parameters */
-                accessString = string.Format("{0} armSwitch={1} VERSION={2} OEM={3} LANG={4} country={5} caCode={6} pcode={7} OEMFEATURES={8} DNS2={9} GUID={10}",
-                accessString, armSwitch, bstVersion, Oem.Instance.OEM, lang, country, caCode, pcode, Oem.Instance.AndroidFeatureBits, Oem.Instance.DNSValue, userGuid);
+                bootParameters = string.Format("{0} armSwitch={1} VERSION={2} OEM={3} LANG={4} country={5} caCode={6} pcode={7} OEMFEATURES={8} DNS2={9} GUID={10}",
+                bootParameters, armSwitch, bstVersion, Oem.Instance.OEM, lang, country, caCode, pcode, Oem.Instance.AndroidFeatureBits, Oem.Instance.DNSValue, userGuid);
 
                 if (!caSelector.Equals(""))
                 {
                     Logger.Info("caSelector value present, appending in bootparams");
-                    accessString = string.Format("{0} caSelector={1}", accessString, caSelector);
+                    bootParameters = string.Format("{0} caSelector={1}", bootParameters, caSelector);
                 }
 
                 if (!noDroidG.Equals(""))
                 {
                     Logger.Info("noDroidG value present, appending in bootparams");
-                    accessString = string.Format("{0} noChangesDroidG={1}", accessString, noDroidG);
+                    bootParameters = string.Format("{0} noChangesDroidG={1}", bootParameters, noDroidG);
                 }
 
-                accessString = string.Format("{0} appsfeatures={1}",
-                accessString, Oem.Instance.AppsOEMFeaturesBits);
+                bootParameters = string.Format("{0} appsfeatures={1}",
+                bootParameters, Oem.Instance.AppsOEMFeaturesBits);
 
-                accessString = string.Format("{0} nosmap nosmep",
-                accessString);
+                bootParameters = string.Format("{0} nosmap nosmep",
+                bootParameters);
 
                 if (installerProperties.IsPartialUpgrade)
                 {
-                    accessString = string.Format("{0} UPGRADE=/dev/sde1", accessString);
+                    bootParameters = string.Format("{0} UPGRADE=/dev/sde1", bootParameters);
                 }
 
                 // For brilalix, pass custom dpi only if oem config file is present
                 // Else we would allow default built-in custom dpi algorithm to be applied
                 if (!String.IsNullOrEmpty(Oem.Instance.CustomDPI))
                 {
-                    accessString = string.Format("{0} DPI={1}", accessString, Oem.Instance.CustomDPI);
+                    bootParameters = string.Format("{0} DPI={1}", bootParameters, Oem.Instance.CustomDPI);
                 }
 
-                accessString = string.Format("{0} GlTransport=3", accessString);
+                bootParameters = string.Format("{0} GlTransport=3", bootParameters);
 
                 /* INSTALL-TIME SPECIFIED, NOT USER CUSTOMIZABLE */
                 bool isInstallingFirstTime = true;
                 foreach (string vmName in installerProperties.VmList)
                 {
-                    string vmFrontEndDir = string.Empty;
-                    vmFrontEndDir = Path.Combine(backendDataDir, vmName);
+                    string vmFrontEndDir = Path.Combine(backendDataDir, vmName);
                     vmFrontEndDir += "\\";
                     string backendInitrdPath = Path.Combine(vmFrontEndDir, "initrd.img");
                     string backendKernelPath = Path.Combine(vmFrontEndDir, "kernel.elf");
 
                     /* VM COMMON KEYS ------------------------------------------------------------*/
-                    RegistryManager.Instance.mVmKeys[vmName].BootParameters = accessString;
+                    RegistryManager.Instance.mVmKeys[vmName].BootParameters = bootParameters;
                     RegistryManager.Instance.mVmKeys[vmName].Memory = Utils.GetAndroidVMMemory(isInstallingFirstTime);
                     RegistryManager.Instance.mVmKeys[vmName].Kernel = backendKernelPath;
                     RegistryManager.Instance.mVmKeys[vmName].Initrd = backendInitrdPath;
@@ -333,9 +331,7 @@ namespace BrilaLix.hyperDroid.Installer
 
         int IsSendBotsCheckStats()
         {
-            int checkStatus = 0;
-
-            return checkStatus;
+            return 0;
         }
 
         public void SetAutorunReg()

@@ -103,8 +103,8 @@ namespace BrilaLix.hyperDroid.Installer
 
             #region InstallServices
 
-            BrilalixServices bsServices = new BrilalixServices(installerProperties);
-            int bsReturn = bsServices.InstallServices();
+            BrilalixServices brilalixServices = new BrilalixServices(installerProperties);
+            int bsReturn = brilalixServices.InstallServices();
 
             if (bsReturn != 0)
             {
@@ -163,8 +163,6 @@ namespace BrilaLix.hyperDroid.Installer
             bwInstallProduct.ReportProgress(Convert.ToInt32(InstallerStages.Stage4),
                 InstallerStages.Stage4.ToString());
 
-
-            BSData bsData = new BSData();
 
             // Update the progress bar
             bwInstallProduct.ReportProgress(Convert.ToInt32(InstallerStages.Stage5),

@@ -64,7 +64,7 @@ namespace BrilaLix.hyperDroid.Installer
             }
             if (installerProperties.IsUpgradeScenario)
             {
-                installerProperties.GenerateID = InstallerUtils.InstallerUtils.GetPreviousGenerateIdValue() == 1 ? true : false;
+                installerProperties.GenerateID = InstallerUtils.InstallerUtils.GetPreviousGenerateIdValue() == 1;
             }
             else
             {
@@ -138,10 +138,10 @@ namespace BrilaLix.hyperDroid.Installer
 
 
             Logger.Info("Getting guid");
-            string m_guid;
+            string guid;
             bool isNewGuid;
-            UUID.GetGuidAndMakeBackup(out m_guid, out isNewGuid);
-            Logger.Info("The guid value returned is {0}, and it is a newguid :{1}", m_guid.ToString(), isNewGuid.ToString());
+            UUID.GetGuidAndMakeBackup(out guid, out isNewGuid);
+            Logger.Info("The guid value returned is {0}, and it is a newguid :{1}", guid, isNewGuid);
             installerProperties.IsNewGuid = isNewGuid;
 
             if (Oem.Instance.IsSendInstallationStats)
@@ -269,9 +269,7 @@ namespace BrilaLix.hyperDroid.Installer
                 if (File.Exists(updateFile))
                 {
                     Logger.Info("Check for the size of the file, if size is greater than 0kb, mark for partial update");
-                    FileInfo f = new FileInfo(updateFile);
-                    long size = f.Length;
-                    if (size == 0)
+                    if (new FileInfo(updateFile).Length == 0)
                     {
                         Logger.Info("the update.fs/update.vdi file exists but the size if zero bytes, returning false for partial Upgrade");
                         return false;
@@ -293,17 +291,17 @@ namespace BrilaLix.hyperDroid.Installer
         {
             try
             {
-                string installedVersionSting = RegistryManager.Instance.Version;
-                if (!string.IsNullOrEmpty(installedVersionSting))
+                string installedVersionString = RegistryManager.Instance.Version;
+                if (!string.IsNullOrEmpty(installedVersionString))
                 {
-                    string installedKeyValue = installedVersionSting.Substring(0, installedVersionSting.LastIndexOf('.')) + ".0";
+                    string installedKeyValue = installedVersionString.Substring(0, installedVersionString.LastIndexOf('.')) + ".0";
                     string buildVersionString = "2.53.68.8724".Substring(0, "2.53.68.8724".LastIndexOf('.')) + ".0";
                     Version installedVersion = new Version(installedKeyValue);
                     Version buildVersion = new Version(buildVersionString);
-                    Logger.Info("Installed Version: {0}, new version: {1}", installedVersionSting, "2.53.68.8724");
+                    Logger.Info("Installed Version: {0}, new version: {1}", installedVersionString, "2.53.68.8724");
                     if (buildVersion <= installedVersion)
                     {
-                        Logger.Info("IMP: version: {0} is already installed. Starting GameManager installation...", installedVersionSting);
+                        Logger.Info("IMP: version: {0} is already installed. Starting GameManager installation...", installedVersionString);
 
                         if (Oem.Instance.IsShowUIDuringInstallationUninstallation)
                         {
@@ -361,7 +359,7 @@ namespace BrilaLix.hyperDroid.Installer
                 InstallationalStats.ReportFailure(-23, installerProperties, vmName);
                 if (Oem.Instance.IsShowUIDuringInstallationUninstallation)
                 {
-                    InstallerUi.HideInstallaterForm();
+                    InstallerUi.HideInstallerForm();
                     MessageBox.Show("Failed to install BrilaLix. error: " + evt.Exception.Message);
                 }
                 Environment.Exit(-23);
@@ -376,7 +374,7 @@ namespace BrilaLix.hyperDroid.Installer
                 InstallationalStats.ReportFailure(-24, installerProperties, vmName);
                 if (Oem.Instance.IsShowUIDuringInstallationUninstallation)
                 {
-                    InstallerUi.HideInstallaterForm();
+                    InstallerUi.HideInstallerForm();
 
                     MessageBox.Show("Failed to install BrilaLix. error: "
                                     + ((Exception)evt.ExceptionObject).Message);
@@ -491,8 +489,8 @@ namespace BrilaLix.hyperDroid.Installer
 
             if (IsUseProgramFilesAsInstallDir || Oem.Instance.IsUseProgramFilesAsInstallDir)
             {
-                string programFiles = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-                dataDirPath = Path.Combine(programFiles, Strings.EMUALTOR_NAME);
+                string commonAppData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+                dataDirPath = Path.Combine(commonAppData, Strings.EMUALTOR_NAME);
             }
             else
             {
@@ -514,22 +512,22 @@ namespace BrilaLix.hyperDroid.Installer
         private static string GetInstallDirPath(string currentExePath, bool IsUseProgramFilesAsInstallDir)
         {
             Logger.Info("GetInstallDirPath start");
-            string bluestacskInstallationDir;
+            string installationDir;
 
             if (IsUseProgramFilesAsInstallDir || Oem.Instance.IsUseProgramFilesAsInstallDir)
             {
                 string programFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
-                bluestacskInstallationDir = Path.Combine(programFiles, Strings.EMUALTOR_NAME);
+                installationDir = Path.Combine(programFiles, Strings.EMUALTOR_NAME);
             }
             else
             {
-                bluestacskInstallationDir = Path.Combine(currentExePath, "Engine");
+                installationDir = Path.Combine(currentExePath, "Engine");
             }
 
-            Logger.Info("the bluestacskInstallationDir path returned is {0}", bluestacskInstallationDir);
+            Logger.Info("the installationDir path returned is {0}", installationDir);
             Logger.Info("GetInstallDirPath end");
 
-            return bluestacskInstallationDir;
+            return installationDir;
         }
     }
 }

@@ -126,7 +126,7 @@ namespace BrilaLix.hyperDroid.Installer
 
 		BackgroundWorker bwInstallProduct;
 
-		static private FontFamily sFontName;
+		static private FontFamily sFontFamily;
 
 		private const int campaignNameLength = 32;
 
@@ -144,7 +144,7 @@ namespace BrilaLix.hyperDroid.Installer
 		{
 			try
 			{
-				control.Font = new Font(sFontName, RearrangePixel(pixelSize), FontStyle.Regular, GraphicsUnit.Pixel, 0);
+				control.Font = new Font(sFontFamily, RearrangePixel(pixelSize), FontStyle.Regular, GraphicsUnit.Pixel, 0);
 			}
 			catch
 			{
@@ -244,7 +244,7 @@ namespace BrilaLix.hyperDroid.Installer
 				InstallationalStats.ReportFailure(-23, installerProperties, vmName);
                 if (Oem.Instance.IsShowUIDuringInstallationUninstallation)
                 {
-                    HideInstallaterForm();
+                    HideInstallerForm();
                     MessageBox.Show("Failed to install BrilaLix. error: " + e.Error.Message);
                 }
 				Environment.Exit(-23);
@@ -285,7 +285,7 @@ namespace BrilaLix.hyperDroid.Installer
 			}
 		}
 
-		public static void HideInstallaterForm()
+		public static void HideInstallerForm()
 		{
 			Logger.Info("HideInstallationForm start");
 
@@ -343,9 +343,9 @@ namespace BrilaLix.hyperDroid.Installer
 
 		private void BWInstallProductDoWork(object sender, DoWorkEventArgs e)
 		{
-			bwInstallProduct.ReportProgress(5, ((InstallerStages)5).ToString());
-			PreInstallChecks pc = new PreInstallChecks(installerProperties, installerProperties.InstallDir, installerProperties.DataDir);
-			int preInstallCheckResult = pc.PerformPreInstallChecks(installerProperties.IsStartedByClient);
+			bwInstallProduct.ReportProgress(5, InstallerStages.PreInstallChecks.ToString());
+			PreInstallChecks preInstallChecks = new PreInstallChecks(installerProperties, installerProperties.InstallDir, installerProperties.DataDir);
+			int preInstallCheckResult = preInstallChecks.PerformPreInstallChecks(installerProperties.IsStartedByClient);
 
 			Logger.Info("The Pre-Install check results are {0}", preInstallCheckResult);
 			installerProperties.PreInstallCheckResults = preInstallCheckResult;
@@ -375,14 +375,14 @@ namespace BrilaLix.hyperDroid.Installer
 				installerProperties.BackupInstallDir = string.Format("{0}.old", installerProperties.InstallDir.TrimEnd('\\'));
 				installerProperties.BackupDataDir = string.Format("{0}.old", installerProperties.DataDir.TrimEnd('\\'));
 
-				CreateBackup cb = new CreateBackup(bwInstallProduct, installerProperties);
-				result = cb.CreateProductBackUp();
+				CreateBackup createBackup = new CreateBackup(bwInstallProduct, installerProperties);
+				result = createBackup.CreateProductBackUp();
 			}
 			if (result == 0)
 			{
-				bwInstallProduct.ReportProgress(5, ((InstallerStages)5).ToString());
-				DeployProduct dp = new DeployProduct(bwInstallProduct, installerProperties);
-				result = dp.StartDeployment();
+				bwInstallProduct.ReportProgress(5, InstallerStages.PreInstallChecks.ToString());
+				DeployProduct deployProduct = new DeployProduct(bwInstallProduct, installerProperties);
+				result = deployProduct.StartDeployment();
 				if (result == 0 && installerProperties.IsUpgradeScenario)
 				{
 					InstallerUtils.InstallerUtils.DeleteBackUpPostUpgrade(installerProperties.BackupInstallDir, installerProperties.BackupDataDir, RegistryManager.Instance.BaseKeyPath);

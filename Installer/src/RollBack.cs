@@ -20,7 +20,7 @@ namespace BrilaLix.hyperDroid.Installer
 		internal bool RollBackFreshInstall()
 		{
 			Logger.Info("Inside RollBackFreshInstall");
-			bwInstallProduct.ReportProgress(50, ((InstallerStages)50).ToString());
+			bwInstallProduct.ReportProgress(50, InstallerStages.RollBack.ToString());
 
 			//Exit this if the file doesn't exist
             if (Oem.Instance.IsTagTextFilePresentForOem)
@@ -37,8 +37,8 @@ namespace BrilaLix.hyperDroid.Installer
 
 			InstallerUtils.InstallerUtils.QuitBrilalixHard();
 
-			BrilalixServices bsObj = new BrilalixServices(installerProperties);
-			bsObj.UninstallBrilalixServices();
+			BrilalixServices brilalixServices = new BrilalixServices(installerProperties);
+			brilalixServices.UninstallBrilalixServices();
             try
             {
 			    Utils.DeregisterComComponents(installerProperties.InstallDir);
@@ -66,7 +66,7 @@ namespace BrilaLix.hyperDroid.Installer
 				InstallerUtils.InstallerUtils.FileMoveThenCopy(sdcardVdi, tempVdiSDcard, installerProperties);
 			}
 
-			bwInstallProduct.ReportProgress(25, ((InstallerStages)25).ToString());
+			bwInstallProduct.ReportProgress(25, InstallerStages.RollBackCleanUp.ToString());
 			try
 			{
 				InstallerUtils.InstallerUtils.DeleteBrilalixRegistry();
@@ -90,7 +90,7 @@ namespace BrilaLix.hyperDroid.Installer
 			try 
 			{
 				Logger.Info("Inside RollBackUpgrade");
-				bwInstallProduct.ReportProgress(50, ((InstallerStages)50).ToString());
+				bwInstallProduct.ReportProgress(50, InstallerStages.RollBack.ToString());
 
 				InstallerUtils.InstallerUtils.QuitBrilalixHard();
 				if (InstallerUtils.InstallerUtils.BackUpRegistryExists(RegistryManager.Instance.BaseKeyPath))
@@ -104,7 +104,7 @@ namespace BrilaLix.hyperDroid.Installer
 					return false;
 				}
 				Logger.Info("Restore Registry Successful ");
-				bwInstallProduct.ReportProgress(25, ((InstallerStages)25).ToString());
+				bwInstallProduct.ReportProgress(25, InstallerStages.RollBackCleanUp.ToString());
 
 				if (Directory.Exists(installerProperties.BackupDataDir))
 				{

@@ -26,9 +26,8 @@ namespace BrilaLix.hyperDroid.Installer
 
                 CopyVBoxManagerFile(installerProperties.BackupDataDir, installerProperties.DataDir);
                 string backupOldSnapshotPath = Path.Combine(installerProperties.BackupDataDir, Path.Combine("Android", "Snapshots"));
-                string bacupOldDataVdiPath = Path.Combine(installerProperties.BackupDataDir, Path.Combine("Android", "Data_0.vdi"));
-                string bacupOldSdcardVdiPath = Path.Combine(installerProperties.BackupDataDir, Path.Combine("Android", "SDCard_0.vdi"));
-                if (!Directory.Exists(backupOldSnapshotPath) && File.Exists(bacupOldDataVdiPath))
+                string backupOldDataVdiPath = Path.Combine(installerProperties.BackupDataDir, Path.Combine("Android", "Data_0.vdi"));
+                if (!Directory.Exists(backupOldSnapshotPath) && File.Exists(backupOldDataVdiPath))
                 {
 
                     string[] vmList = RegistryManager.Instance.VmList;
@@ -52,9 +51,8 @@ namespace BrilaLix.hyperDroid.Installer
                 Logger.Error("Got exception when handling upgrade ex:{0}", ex.ToString());
                 if (InstallerUtils.InstallerUtils.IsDiskFull(ex))
                 {
-                    DriveInfo Dinfo = new DriveInfo(installerProperties.DataDir);
-                    long size = Dinfo.AvailableFreeSpace;
-                    Logger.Info("SpaceAvailable is {0} in path {1}", size, installerProperties.DataDir);
+                    DriveInfo driveInfo = new DriveInfo(installerProperties.DataDir);
+                    Logger.Info("SpaceAvailable is {0} in path {1}", driveInfo.AvailableFreeSpace, installerProperties.DataDir);
                     InstallerUtils.InstallerUtils.sDiskFullFlag = true;
                 }
                 Logger.Info("copying brilalix users file if it exists in local app data to be debugged in full logs");
@@ -188,8 +186,8 @@ namespace BrilaLix.hyperDroid.Installer
             string newAndroidBstkFile = Path.Combine(newvmPath, "Android.bstk");
             string oldAndroidBstkFile = Path.Combine(oldVmPath, "Android.bstk");
 
-            InstallerUtils.VirtualBox vBoxConfigNew = GetVirtualBoxSerialisedObejct(newAndroidBstkFile);
-            InstallerUtils.VirtualBox vBoxConfigOld = GetVirtualBoxSerialisedObejct(oldAndroidBstkFile);
+            InstallerUtils.VirtualBox vBoxConfigNew = GetVirtualBoxSerialisedObject(newAndroidBstkFile);
+            InstallerUtils.VirtualBox vBoxConfigOld = GetVirtualBoxSerialisedObject(oldAndroidBstkFile);
 
             List<HardDisk> hardDisksReg = vBoxConfigNew.Machine.MediaRegistry.HardDisks.HardDisk;
             List<HardDisk> hardDisksRegOld = vBoxConfigOld.Machine.MediaRegistry.HardDisks.HardDisk;
@@ -278,8 +276,8 @@ namespace BrilaLix.hyperDroid.Installer
             string newInstanceBstkFile = Path.Combine(newDataDir, Path.Combine(vm, vm + ".bstk"));
             string newDefaultbstkFile = Path.Combine(newDataDir, Path.Combine("Android", "Android.bstk"));
 
-            InstallerUtils.VirtualBox vBoxConfigandroidBstk = GetVirtualBoxSerialisedObejct(newDefaultbstkFile);
-            InstallerUtils.VirtualBox vBoxConfigClonedDefaultInstance = GetVirtualBoxSerialisedObejct(newInstanceBstkFile);
+            InstallerUtils.VirtualBox vBoxConfigandroidBstk = GetVirtualBoxSerialisedObject(newDefaultbstkFile);
+            InstallerUtils.VirtualBox vBoxConfigClonedDefaultInstance = GetVirtualBoxSerialisedObject(newInstanceBstkFile);
 
             List<HardDisk> hardDisksReg = vBoxConfigClonedDefaultInstance.Machine.MediaRegistry.HardDisks.HardDisk;
             hardDisksReg.Clear();
@@ -317,7 +315,7 @@ namespace BrilaLix.hyperDroid.Installer
         {
             Logger.Info("In MakingNewBstkTreeStructure");
             string newVmBstkFile = Path.Combine(newDir, vmName + ".bstk");
-            InstallerUtils.VirtualBox vBoxConfig = GetVirtualBoxSerialisedObejct(newVmBstkFile);
+            InstallerUtils.VirtualBox vBoxConfig = GetVirtualBoxSerialisedObject(newVmBstkFile);
             List<HardDisk> hardDisksReg = vBoxConfig.Machine.MediaRegistry.HardDisks.HardDisk;
             for (int i = 0; i < hardDisksReg.Count; i++)
             {
@@ -327,7 +325,6 @@ namespace BrilaLix.hyperDroid.Installer
                     {
                         if (!hardDisksReg[i].HardDisk1[j].Location.Contains("_fd"))
                         {
-                            List<HardDisk> hardDisks = hardDisksReg[i].HardDisk1[j].HardDisk1;
                             HardDisk hardDisk1 = hardDisksReg[i].HardDisk1[j];
                             ChangeSnapshotsFileName(ref hardDisk1, false, hardDisksReg[i].Location, 0);
                             hardDisksReg[i].HardDisk1[j] = hardDisk1;
@@ -340,7 +337,6 @@ namespace BrilaLix.hyperDroid.Installer
                 }
             }
             string newAndroidBstkFile = Path.Combine(newDir, vmName + ".bstk");
-            string tempAndroidBstkFile = Path.Combine(newDir, vmName + ".bstk.orig");
             WriteStreamToFile(newAndroidBstkFile, vBoxConfig);
             return 0;
 
@@ -428,7 +424,7 @@ namespace BrilaLix.hyperDroid.Installer
         {
             Logger.Info("In Removing factory disk");
             string newVmBstkFile = Path.Combine(newDir, vmName + ".bstk");
-            InstallerUtils.VirtualBox vBoxConfig = GetVirtualBoxSerialisedObejct(newVmBstkFile);
+            InstallerUtils.VirtualBox vBoxConfig = GetVirtualBoxSerialisedObject(newVmBstkFile);
             List<HardDisk> hardDisksReg = vBoxConfig.Machine.MediaRegistry.HardDisks.HardDisk;
             for (int i = 0; i < hardDisksReg.Count; i++)
             {
@@ -441,7 +437,7 @@ namespace BrilaLix.hyperDroid.Installer
                             List<HardDisk> hardDisks = hardDisksReg[i].HardDisk1[j].HardDisk1;
                             for (int k = 0; k < hardDisks.Count; k++)
                             {
-                                string path = Path.Combine(mInstallerProperties.InstallDir, Path.Combine("BstkVMMgr.exe"));
+                                string path = Path.Combine(mInstallerProperties.InstallDir, "BstkVMMgr.exe");
                                 string parameter = @"internalcommands sethdparentuuid " + hardDisks[k].Location + " " +
                                                    hardDisksReg[i].Uuid;
                                 Utils.RunCmd(path, parameter, null);
@@ -457,7 +453,6 @@ namespace BrilaLix.hyperDroid.Installer
                 }
             }
             string newAndroidBstkFile = Path.Combine(newDir, vmName + ".bstk");
-            string tempAndroidBstkFile = Path.Combine(newDir, vmName + ".bstk.orig");
             WriteStreamToFile(newAndroidBstkFile, vBoxConfig);
 
         }
@@ -549,7 +544,7 @@ namespace BrilaLix.hyperDroid.Installer
                         oldVmBstkFile = Path.Combine(backupDataDir, oldBstk);
                     }
                     Logger.Info("Old bstk file path : " + oldVmBstkFile);
-                    InstallerUtils.VirtualBox oldvBoxConfig = GetVirtualBoxSerialisedObejct(oldVmBstkFile);
+                    InstallerUtils.VirtualBox oldvBoxConfig = GetVirtualBoxSerialisedObject(oldVmBstkFile);
                     MachineEntry oldMachineEntry = new MachineEntry();
                     oldMachineEntry.Uuid = oldvBoxConfig.Machine.Uuid;
                     oldMachineEntry.Src = Path.Combine(dataDir, newBstk);
@@ -575,7 +570,7 @@ namespace BrilaLix.hyperDroid.Installer
         }
 
 
-        public InstallerUtils.VirtualBox GetVirtualBoxSerialisedObejct(string filePath)
+        public InstallerUtils.VirtualBox GetVirtualBoxSerialisedObject(string filePath)
         {
             // Save the files in unicode encoding before we read
             try
