@@ -44,8 +44,8 @@ namespace BrilaLix.hyperDroid.InstallerUtils
 			int pos = servicePath.IndexOf(".sys");
 			if (pos != -1)
 			{
-				string ser = servicePath.Substring(4, pos); //Should prune off "\??\" at the start
-                return Path.GetDirectoryName(ser);
+				string driverPath = servicePath.Substring(4, pos); //Should prune off "\??\" at the start
+                return Path.GetDirectoryName(driverPath);
 			}
 
 			pos = servicePath.IndexOf(".exe");
@@ -53,8 +53,8 @@ namespace BrilaLix.hyperDroid.InstallerUtils
 			{
 				return null;
 			}
-            string svPath = servicePath.Substring(0, pos + 4).Replace("\"", "");
-            return Path.GetDirectoryName(svPath);
+            string exePath = servicePath.Substring(0, pos + 4).Replace("\"", "");
+            return Path.GetDirectoryName(exePath);
 		}
 
 		private string GetImagePathOfService(string serviceName)
@@ -120,11 +120,11 @@ namespace BrilaLix.hyperDroid.InstallerUtils
 			{
 				for (int i = 0; i < services.Length; i++)
 				{
-					ServiceController scTemp = services[i];
-                    if (scTemp.ServiceName.Equals(serviceName, StringComparison.OrdinalIgnoreCase))
+					ServiceController service = services[i];
+                    if (service.ServiceName.Equals(serviceName, StringComparison.OrdinalIgnoreCase))
 					{
 						Logger.Info("service {0} already exists would skip service creation", serviceName);
-                        return CheckIfInstalledServicePathAndInstallDirPathMatch(scTemp.ServiceName);
+                        return CheckIfInstalledServicePathAndInstallDirPathMatch(service.ServiceName);
 					}
 				}
 			}
@@ -169,8 +169,8 @@ namespace BrilaLix.hyperDroid.InstallerUtils
 					{
 						// The cast only gives the code a readable name in the log; the raw int is
 						// what is returned.
-						InstallerCodes i = (InstallerCodes)reason;
-						Logger.Info("Install failed due to : " + i);
+						InstallerCodes installerCode = (InstallerCodes)reason;
+						Logger.Info("Install failed due to : " + installerCode);
 					}
 					catch { }
 					return reason;
@@ -213,17 +213,15 @@ namespace BrilaLix.hyperDroid.InstallerUtils
 		{
 			Logger.Info("InstallVirtualBoxConfig()");
 			string configDir = Path.Combine(dataDir, "Manager");
-
-			string homeDir = Path.Combine(dataDir, "Manager");
-			string destFile = Path.Combine(homeDir, "BstkGlobal.xml");
+			string destFile = Path.Combine(configDir, "BstkGlobal.xml");
 			string sourceFile = Path.Combine(configDir, "BstkGlobal.xml.in");
-			string tempContents = null; //To store the configuration file contents
+			string temp = null; //To store the configuration file contents
 
 			try
 			{
 				using (StreamReader sr = new StreamReader(sourceFile))
 				{
-					tempContents = sr.ReadToEnd();
+					temp = sr.ReadToEnd();
 				}
 			}
 			catch (Exception e)
@@ -231,7 +229,6 @@ namespace BrilaLix.hyperDroid.InstallerUtils
 				Logger.Error("Cannot read '" + sourceFile + "': " + e);
                 return false;
 			}
-			string temp = tempContents;
 			//Replacing the required strings as per machine
 			temp = temp.Replace("@@USER_DEFINED_DIR@@", SecurityElement.Escape(dataDir + "\\"));
 			try
@@ -263,12 +260,12 @@ namespace BrilaLix.hyperDroid.InstallerUtils
 
 			string destFile = Path.Combine(configDir, "Android.bstk");
 			string sourceFile = Path.Combine(configDir, "Android.bstk.in");
-			string tempContents = null; //To store the configuration file contents
+			string temp = null; //To store the configuration file contents
 			try
 			{
 				using (StreamReader sr = new StreamReader(sourceFile))
 				{
-					tempContents = sr.ReadToEnd();
+					temp = sr.ReadToEnd();
 				}
 			}
 			catch (Exception e)
@@ -276,7 +273,6 @@ namespace BrilaLix.hyperDroid.InstallerUtils
 				Logger.Info("Cannot read '" + sourceFile + "': " + e);
                 return false;
 			}
-			string temp = tempContents;
 
 			//Replacing the required strings as per machine
 
@@ -284,13 +280,13 @@ namespace BrilaLix.hyperDroid.InstallerUtils
 			string strippedDevicePath = Path.Combine(installDir, "HD-Plus-Devices.dll");
 			temp = temp.Replace("@@HD_PLUS_DEVICES_DLL_PATH@@", System.Security.SecurityElement.Escape(strippedDevicePath));
 
-			string homeDir = Environment.GetFolderPath(System.Environment.SpecialFolder.Personal);
+			string documentsDir = Environment.GetFolderPath(System.Environment.SpecialFolder.Personal);
 			// When the Documents folder cannot be resolved, the placeholder is removed so no
 			// SharedFolder element with an empty hostPath is written; Pictures below follows the
 			// same rule.
-			if (!string.IsNullOrEmpty(homeDir))
+			if (!string.IsNullOrEmpty(documentsDir))
 			{
-				string documentNode = string.Format("<SharedFolder name=\"Documents\" hostPath=\"{0}\" writable=\"true\" autoMount=\"false\"/>", SecurityElement.Escape(homeDir));
+				string documentNode = string.Format("<SharedFolder name=\"Documents\" hostPath=\"{0}\" writable=\"true\" autoMount=\"false\"/>", SecurityElement.Escape(documentsDir));
 				temp = temp.Replace("@@USER_DOCUMENTS_FOLDER@@", documentNode);
 			}
 			else

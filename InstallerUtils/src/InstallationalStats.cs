@@ -88,12 +88,12 @@ namespace BrilaLix.hyperDroid.InstallerUtils
             }
 
             //export hklm brilalix registry
-            string hklmKey = "Software\\BrilaLix";
+            string hklmKey = Strings.RegistryBaseKey;
             try
             {
                 Logger.Info("Extracting engine registry to : " + hklmDestinationPath);
-                string args2 = string.Format("EXPORT HKLM\\{0} \"{1}\"", hklmKey, hklmDestinationPath);                
-                Utils.RunCmdNoLog("reg.exe", args2);
+                string args = string.Format("EXPORT HKLM\\{0} \"{1}\"", hklmKey, hklmDestinationPath);                
+                Utils.RunCmdNoLog("reg.exe", args);
             }
             catch (Exception ex)
             {
@@ -103,8 +103,8 @@ namespace BrilaLix.hyperDroid.InstallerUtils
             try
             {
                 Logger.Info("Extracting client registry to : " + hklmGPDestinationPath);
-                string args2 = string.Format("EXPORT HKLM\\{0} \"{1}\"", "Software\\BrilaLixGP" + Strings.GetDMMTag, hklmGPDestinationPath); 
-                Utils.RunCmdNoLog("reg.exe", args2);
+                string args = string.Format("EXPORT HKLM\\{0} \"{1}\"", "Software\\BrilaLixGP" + Strings.GetDMMTag, hklmGPDestinationPath); 
+                Utils.RunCmdNoLog("reg.exe", args);
             }
             catch (Exception ex)
             {
@@ -117,7 +117,7 @@ namespace BrilaLix.hyperDroid.InstallerUtils
             {
                 Logger.Info("Fetching directory listing of installDir");
                  installDir = null;                
-                using (RegistryKey installKey = Registry.LocalMachine.OpenSubKey("Software\\BrilaLix"))
+                using (RegistryKey installKey = Registry.LocalMachine.OpenSubKey(hklmKey))
                 {
                     if (installKey != null)
                     {
@@ -130,8 +130,8 @@ namespace BrilaLix.hyperDroid.InstallerUtils
                 }
                 if (!String.IsNullOrEmpty(installDir) && Directory.Exists(installDir))
                 {                   
-                    string args1 = string.Format("/c dir \"{0}\"", installDir);                   
-                    Utils.RunCmdNoLog("cmd", args1, dirInstallDestinationPath, true);
+                    string args = string.Format("/c dir \"{0}\"", installDir);                   
+                    Utils.RunCmdNoLog("cmd", args, dirInstallDestinationPath, true);
                 }
             }
             catch (Exception ex)
@@ -145,7 +145,7 @@ namespace BrilaLix.hyperDroid.InstallerUtils
                 Logger.Info("Fetching directory listing of datadir");
                 string dataDir = null;
                 string oldDataDir = null;
-                using (RegistryKey installKey = Registry.LocalMachine.OpenSubKey("Software\\BrilaLix"))
+                using (RegistryKey installKey = Registry.LocalMachine.OpenSubKey(hklmKey))
                 {
                     if (installKey != null)
                     {
@@ -158,30 +158,29 @@ namespace BrilaLix.hyperDroid.InstallerUtils
                 }
                 if (!string.IsNullOrEmpty(dataDir) && tag.Equals("error", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    var tmpdataDir = dataDir.TrimEnd('\\'); 
-                    oldDataDir = tmpdataDir.TrimEnd('/');
+                    oldDataDir = dataDir.TrimEnd('\\').TrimEnd('/');
                     oldDataDir = string.Format("{0}.old", oldDataDir);
                 }
                     Logger.Error("Data dir path is : " + dataDir + " and old data dir is : " + oldDataDir);
 
                 if (!String.IsNullOrEmpty(dataDir) && Directory.Exists(dataDir))
                 {                    
-                    string args1 = string.Format("/c dir \"{0}\"", dataDir);
-                    Utils.RunCmdNoLog("cmd", args1, dirDataDestinationPath, true);
+                    string args = string.Format("/c dir \"{0}\"", dataDir);
+                    Utils.RunCmdNoLog("cmd", args, dirDataDestinationPath, true);
                 }
 
                 if (!String.IsNullOrEmpty(oldDataDir) && Directory.Exists(oldDataDir) && tag.Equals("error", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    string args1 = string.Format("/c dir \"{0}\"", oldDataDir);
-                    Utils.RunCmdNoLog("cmd", args1, dirOldDataDestinationPath, true);
+                    string args = string.Format("/c dir \"{0}\"", oldDataDir);
+                    Utils.RunCmdNoLog("cmd", args, dirOldDataDestinationPath, true);
                 }
 
                 string[] vmList = null;
-                using (RegistryKey bsKey = Registry.LocalMachine.OpenSubKey(string.Format("{0}\\Config", hklmKey)))
+                using (RegistryKey configKey = Registry.LocalMachine.OpenSubKey(string.Format("{0}\\Config", hklmKey)))
                 {
                     try
                     {
-                        vmList = (string[])bsKey.GetValue("VmList");
+                        vmList = (string[])configKey.GetValue("VmList");
                     }
                     catch { }
 
@@ -196,8 +195,8 @@ namespace BrilaLix.hyperDroid.InstallerUtils
                     string androidPath = Path.Combine(dataDir, vmName);
                     if (Directory.Exists(androidPath))
                     {
-                        string args2 = string.Format("/c dir \"{0}\" /s", androidPath);
-                        Utils.RunCmdNoLog("cmd", args2, dirDataDestinationPath, true);
+                        string args = string.Format("/c dir \"{0}\" /s", androidPath);
+                        Utils.RunCmdNoLog("cmd", args, dirDataDestinationPath, true);
                     }
                     CopyBstkFile(tag, logCollectFilePath, vmName, androidPath);
 
@@ -208,8 +207,8 @@ namespace BrilaLix.hyperDroid.InstallerUtils
                         var oldAndroidPath = Path.Combine(oldDataDir, vmName);
                         if (Directory.Exists(oldAndroidPath))
                         {
-                            string args2 = string.Format("/c dir \"{0}\" /s", oldAndroidPath);
-                            Utils.RunCmdNoLog("cmd", args2, dirOldDataDestinationPath, true);
+                            string args = string.Format("/c dir \"{0}\" /s", oldAndroidPath);
+                            Utils.RunCmdNoLog("cmd", args, dirOldDataDestinationPath, true);
                         }
                         if (tag.Equals("error", StringComparison.InvariantCultureIgnoreCase))
                         {
@@ -237,8 +236,8 @@ namespace BrilaLix.hyperDroid.InstallerUtils
                 string managerDir = Path.Combine(dataDir, "Manager");
                 if (Directory.Exists(managerDir))
                 {
-                    string args3 = string.Format("/c dir \"{0}\" /s", managerDir);
-                    Utils.RunCmdNoLog("cmd", args3, dirDataDestinationPath, true);
+                    string args = string.Format("/c dir \"{0}\" /s", managerDir);
+                    Utils.RunCmdNoLog("cmd", args, dirDataDestinationPath, true);
                     try
                     {
                         Logger.Info("Copying manager directory path");
@@ -257,8 +256,8 @@ namespace BrilaLix.hyperDroid.InstallerUtils
                     string oldManagerDir = Path.Combine(oldDataDir, "Manager");
                     if (Directory.Exists(oldManagerDir))
                     {
-                        string args3 = string.Format("/c dir \"{0}\" /s", oldManagerDir);
-                        Utils.RunCmdNoLog("cmd", args3, dirOldDataDestinationPath, true);
+                        string args = string.Format("/c dir \"{0}\" /s", oldManagerDir);
+                        Utils.RunCmdNoLog("cmd", args, dirOldDataDestinationPath, true);
                         try
                         {
                             Logger.Info("Copying manager directory path");
@@ -294,10 +293,10 @@ namespace BrilaLix.hyperDroid.InstallerUtils
                 {
                     Logger.Info("Copying installer logs directory from LocalAppData BrilaLix folder");
                     string folderPath = Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData);
-                    string bsFolderPath = Path.Combine(folderPath, "BrilaLix");
-                    if(Directory.Exists(bsFolderPath))
+                    string brilalixFolderPath = Path.Combine(folderPath, "BrilaLix");
+                    if(Directory.Exists(brilalixFolderPath))
                     {
-                        Utils.CopyRecursive(bsFolderPath, installerLogDestinationDirPath);
+                        Utils.CopyRecursive(brilalixFolderPath, installerLogDestinationDirPath);
                     }                  
                 }
                 catch (Exception ex)
@@ -356,13 +355,13 @@ namespace BrilaLix.hyperDroid.InstallerUtils
             }
         }
 
-        private static void CreateZip(string currentDir, string zipFilePath, string zipFullName)
+        private static void CreateZip(string currentDir, string sourceDir, string zipFullName)
         {
             Logger.Info("Creating zip start");
-            var currentDirT = Environment.CurrentDirectory;
-            Environment.CurrentDirectory = zipFilePath;
+            var previousCurrentDir = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = sourceDir;
             Logger.Info("current dir : " + Environment.CurrentDirectory);
-            Logger.Info("zip file path : " + zipFilePath);
+            Logger.Info("zip file path : " + sourceDir);
             Logger.Info("zip file name : " + zipFullName);
             try
             {
@@ -383,10 +382,10 @@ namespace BrilaLix.hyperDroid.InstallerUtils
             }
             finally
             {
-                Environment.CurrentDirectory = currentDirT;
+                Environment.CurrentDirectory = previousCurrentDir;
                 try
                 {
-                    Directory.Delete(zipFilePath, true);
+                    Directory.Delete(sourceDir, true);
                 }
                 catch { }
             }

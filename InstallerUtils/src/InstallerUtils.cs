@@ -527,7 +527,7 @@ namespace BrilaLix.hyperDroid.InstallerUtils
 
             List<CommonAce> implicitDenyDacl = new List<CommonAce>();
             List<CommonAce> implicitDenyObjectDacl = new List<CommonAce>();
-            List<CommonAce> inheritedDenyDacl = new List<CommonAce>();
+            List<CommonAce> implicitAllowObjectDacl = new List<CommonAce>();
             List<CommonAce> implicitAllowDacl = new List<CommonAce>();
             List<CommonAce> inheritedAllowDacl = new List<CommonAce>();
 
@@ -554,7 +554,7 @@ namespace BrilaLix.hyperDroid.InstallerUtils
                         break;
 
                     case AceType.AccessAllowedObject:
-                        inheritedDenyDacl.Add(ace);
+                        implicitAllowObjectDacl.Add(ace);
                         break;
 
                     case AceType.AccessDeniedObject:
@@ -589,7 +589,7 @@ namespace BrilaLix.hyperDroid.InstallerUtils
             //Please see http://msdn.microsoft.com/en-us/library/aa379570.aspx
             //for more info on this.
 
-            foreach (CommonAce allowObjectAce in inheritedDenyDacl)
+            foreach (CommonAce allowObjectAce in implicitAllowObjectDacl)
             {
                 newDacl.InsertAce(newAceIndex++, allowObjectAce);
             }
@@ -615,10 +615,10 @@ namespace BrilaLix.hyperDroid.InstallerUtils
                 action.Invoke(0);
                 return null;
             }
-            catch (Exception catched)
+            catch (Exception ex)
             {
-                Logger.Error("Error : " + catched.Message + " Stacktrace: " + catched.StackTrace);
-                return catched;
+                Logger.Error("Error : " + ex.Message + " Stacktrace: " + ex.StackTrace);
+                return ex;
             }
         }
 
@@ -763,7 +763,7 @@ namespace BrilaLix.hyperDroid.InstallerUtils
 
                 using (RegistryKey uninstallKey = Registry.LocalMachine.CreateSubKey(registryPath))
                 {
-                    uninstallKey.SetValue("DisplayName", "BrilaLix App Player");
+                    uninstallKey.SetValue("DisplayName", Strings.ControlPanelUninstallDisplayName);
                     uninstallKey.SetValue("DisplayVersion", "2.53.68.8724");
                     uninstallKey.SetValue("DisplayIcon", folderPath + "BrilaLix.ico");
                     uninstallKey.SetValue("InstallDate", string.Format("{0:yyyyMMdd}", nowDate));
@@ -786,10 +786,10 @@ namespace BrilaLix.hyperDroid.InstallerUtils
             Logger.Info("IsBgpUpgradeWithOldDirectoryStructure start");
             try
             {
-                string oldCefDataDir = Path.Combine(dataDir, "Client");
-                string oldClientDir = Path.Combine(dataDir, "CefData");
-                if (Directory.Exists(oldCefDataDir) ||
-                Directory.Exists(oldClientDir))
+                string oldClientDir = Path.Combine(dataDir, "Client");
+                string oldCefDataDir = Path.Combine(dataDir, "CefData");
+                if (Directory.Exists(oldClientDir) ||
+                Directory.Exists(oldCefDataDir))
                 {
                     Logger.Info("DataDir path: " + dataDir);
                     Logger.Info("Directory exists, returing true");
@@ -810,10 +810,10 @@ namespace BrilaLix.hyperDroid.InstallerUtils
             {
                 try
                 {
-                    string dir1 = Path.GetDirectoryName(dstDir);
-                    if (!Directory.Exists(dir1))
+                    string parentDir = Path.GetDirectoryName(dstDir);
+                    if (!Directory.Exists(parentDir))
                     {
-                        Directory.CreateDirectory(dir1);
+                        Directory.CreateDirectory(parentDir);
                     }
                     Directory.Move(srcDir, dstDir);
                     return true;
@@ -829,9 +829,9 @@ namespace BrilaLix.hyperDroid.InstallerUtils
                 {
                     Directory.CreateDirectory(dstDir);
                 }
-                String[] files1 = Directory.GetFiles(srcDir);
+                String[] files = Directory.GetFiles(srcDir);
 
-                foreach (String file in files1)
+                foreach (String file in files)
                 {
                     FileInfo fileInfo = new FileInfo(file);
                     string destFile = Path.Combine(dstDir, fileInfo.Name);
@@ -859,13 +859,13 @@ namespace BrilaLix.hyperDroid.InstallerUtils
                     }
                 }
 
-                String[] dirs1 = Directory.GetDirectories(srcDir);
-                foreach(string dir in dirs1)
+                String[] dirs = Directory.GetDirectories(srcDir);
+                foreach(string dir in dirs)
                 {
                     DirectoryInfo dirInfo = new DirectoryInfo(dir);
-                    string tDir = Path.Combine(dstDir, dirInfo.Name);
-                    string tSrcDir = Path.Combine(srcDir, dirInfo.Name);
-                    if (!MoveDirectory(tSrcDir, tDir))
+                    string dstSubDir = Path.Combine(dstDir, dirInfo.Name);
+                    string srcSubDir = Path.Combine(srcDir, dirInfo.Name);
+                    if (!MoveDirectory(srcSubDir, dstSubDir))
                         return false;
                 }
                 try
@@ -1135,9 +1135,9 @@ namespace BrilaLix.hyperDroid.InstallerUtils
                     }
                 }
                 String[] dirs = Directory.GetDirectories(dir);
-                foreach (String dir1 in dirs)
+                foreach (String subDir in dirs)
                 {
-                    ModifyDirectoryPermissionsForEveryone(dir1);
+                    ModifyDirectoryPermissionsForEveryone(subDir);
                 }
             }
             catch (Exception e)
@@ -1182,9 +1182,9 @@ namespace BrilaLix.hyperDroid.InstallerUtils
                     fInfo.SetAccessControl(fSecurity);
                 }
                 String[] dirs = Directory.GetDirectories(dir);
-                foreach (String dir1 in dirs)
+                foreach (String subDir in dirs)
                 {
-                    ModifyDirectoryPermissionsForAllUsers(dir1);
+                    ModifyDirectoryPermissionsForAllUsers(subDir);
                 }
             }
             catch (Exception e)
@@ -1195,8 +1195,8 @@ namespace BrilaLix.hyperDroid.InstallerUtils
         public static void AddMessagingSupport()
         {
             sOemWindowMapper = new Dictionary<string, string[]>();
-            string[] winArg1 = new[] { "TGP-BS-CALLBACK-WINDOW-CLASSNAME-7E0BA75452B3", "TGP-BS-CALLBACK-WINDOW-4741AA4C" };
-            sOemWindowMapper.Add("tc_dt", winArg1);
+            string[] callbackWindow = new[] { "TGP-BS-CALLBACK-WINDOW-CLASSNAME-7E0BA75452B3", "TGP-BS-CALLBACK-WINDOW-4741AA4C" };
+            sOemWindowMapper.Add("tc_dt", callbackWindow);
         }
 
         public static bool CopyDir(string srcDir, string dstDir, bool deleteAfterCopy)
@@ -1245,18 +1245,18 @@ namespace BrilaLix.hyperDroid.InstallerUtils
             String[] dirs = Directory.GetDirectories(srcDir, "*", SearchOption.AllDirectories);
             foreach (String dir in dirs)
             {
-                String dstDir1 = dstDir + "\\" + dir.Substring(srcDir.Length).TrimStart('\\', '/');
+                String dstSubDir = dstDir + "\\" + dir.Substring(srcDir.Length).TrimStart('\\', '/');
 
-                Directory.CreateDirectory(dstDir1);
+                Directory.CreateDirectory(dstSubDir);
 
                 String[] files = Directory.GetFiles(dir);
                 foreach (String file in files)
                 {
-                    String dstFile1 = dstDir1 + "\\" + Path.GetFileName(file);
-                    Logger.Info("Copy: " + file + " -> " + dstFile1);
+                    String dstFile = dstSubDir + "\\" + Path.GetFileName(file);
+                    Logger.Info("Copy: " + file + " -> " + dstFile);
                     try
                     {
-                        File.Copy(file, dstFile1);
+                        File.Copy(file, dstFile);
                     }
                     catch (Exception ex)
                     {
@@ -1573,8 +1573,7 @@ namespace BrilaLix.hyperDroid.InstallerUtils
             {
 
                 string id = File.ReadAllText(genFile, Encoding.UTF8);
-                Int32 genId = Convert.ToInt32(id);
-                generateId = genId;
+                generateId = Convert.ToInt32(id);
 
             }
             catch (Exception ex)
@@ -1770,15 +1769,15 @@ namespace BrilaLix.hyperDroid.InstallerUtils
         {
             Logger.Info("trying to delete the start menu shortcut item");
             string startMenuFolder = InstallerUtils.GetFolderPath(CSIDL_COMMON_STARTMENU);
-            string startMenuFolder1 = Environment.GetFolderPath(Environment.SpecialFolder.StartMenu);
-            string startMenuShortCut1 = Path.Combine(startMenuFolder, desktopShortcut);
-            string startMenuShortCut2 = Path.Combine(startMenuFolder1, desktopShortcut);
-            Logger.Info("The startmenu shortcut name 1 is {0}", startMenuShortCut1);
-            if (File.Exists(startMenuShortCut1))
+            string userStartMenuFolder = Environment.GetFolderPath(Environment.SpecialFolder.StartMenu);
+            string commonStartMenuShortcut = Path.Combine(startMenuFolder, desktopShortcut);
+            string userStartMenuShortcut = Path.Combine(userStartMenuFolder, desktopShortcut);
+            Logger.Info("The startmenu shortcut name 1 is {0}", commonStartMenuShortcut);
+            if (File.Exists(commonStartMenuShortcut))
             {
                 try
                 {
-                    File.Delete(startMenuShortCut1);
+                    File.Delete(commonStartMenuShortcut);
                     Logger.Info("The start menu short cut is deleted");
                 }
                 catch (Exception ex)
@@ -1786,11 +1785,11 @@ namespace BrilaLix.hyperDroid.InstallerUtils
                     Logger.Error("Could not delete the start menu shortcut err {0}", ex.ToString());
                 }
             }
-            if (File.Exists(startMenuShortCut2))
+            if (File.Exists(userStartMenuShortcut))
             {
                 try
                 {
-                    File.Delete(startMenuShortCut2);
+                    File.Delete(userStartMenuShortcut);
                     Logger.Info("The start menu short cut is deleted");
                 }
                 catch (Exception ex)
@@ -1844,21 +1843,21 @@ namespace BrilaLix.hyperDroid.InstallerUtils
         /// <param name="o"></param>
         public static void DumpProcess(ManagementObject o)
         {
-            Logger.Info("Name:        " + GetP(o, "Name"));
-            Logger.Info("Path:        " + GetP(o, "ExecutablePath"));
-            Logger.Info("Command:     " + GetP(o, "CommandLine"));
-            Logger.Info("PID:         " + GetP(o, "ProcessId"));
+            Logger.Info("Name:        " + GetPropertyString(o, "Name"));
+            Logger.Info("Path:        " + GetPropertyString(o, "ExecutablePath"));
+            Logger.Info("Command:     " + GetPropertyString(o, "CommandLine"));
+            Logger.Info("PID:         " + GetPropertyString(o, "ProcessId"));
             Logger.Info("User:        " + GetProcessOwner(o));
-            Logger.Info("Session:     " + GetP(o, "SessionId"));
-            Logger.Info("Threads:     " + GetP(o, "ThreadCount"));
-            Logger.Info("Handles:     " + GetP(o, "HandleCount"));
-            Logger.Info("Memory (KB): " + long.Parse(GetP(o, "WorkingSetSize")) / 1024);
-            Logger.Info("Peak (KB):   " + GetP(o, "PeakWorkingSetSize"));
-            Logger.Info("User (ms):   " + long.Parse(GetP(o, "UserModeTime")) / 10000);
-            Logger.Info("Kernel (ms): " + long.Parse(GetP(o, "KernelModeTime")) / 10000);
+            Logger.Info("Session:     " + GetPropertyString(o, "SessionId"));
+            Logger.Info("Threads:     " + GetPropertyString(o, "ThreadCount"));
+            Logger.Info("Handles:     " + GetPropertyString(o, "HandleCount"));
+            Logger.Info("Memory (KB): " + long.Parse(GetPropertyString(o, "WorkingSetSize")) / 1024);
+            Logger.Info("Peak (KB):   " + GetPropertyString(o, "PeakWorkingSetSize"));
+            Logger.Info("User (ms):   " + long.Parse(GetPropertyString(o, "UserModeTime")) / 10000);
+            Logger.Info("Kernel (ms): " + long.Parse(GetPropertyString(o, "KernelModeTime")) / 10000);
         }
 
-        private static string GetP(ManagementObject obj, string name)
+        private static string GetPropertyString(ManagementObject obj, string name)
         {
             Object o = obj.GetPropertyValue(name);
             if (o == null)

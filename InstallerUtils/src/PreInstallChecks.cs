@@ -112,7 +112,7 @@ namespace BrilaLix.hyperDroid.InstallerUtils
                     Logger.Error("Could not check OS info, skipping checks");
                 }
 
-                if (!CheckPhyiscalMemory())
+                if (!CheckPhysicalMemory())
                     return (int)ErrorCodes.HD_INST_ERR_CODE_UNSUPPORTED_MIN_MEMORY;
             }
             else
@@ -389,18 +389,18 @@ namespace BrilaLix.hyperDroid.InstallerUtils
         private long SpaceRequiredForBackUpDataInTempIfPresent()
         {
             string tempPath = Path.GetTempPath();
-            string dataVdiFile = Path.Combine(tempPath, "Data.vdi_backup");
-            string sharedVdiFile = Path.Combine(tempPath, "SDCard.vdi_backup");
+            string dataVdiFile = Path.Combine(tempPath, Strings.TmpVdiData);
+            string sdCardVdiFile = Path.Combine(tempPath, Strings.TmpVdiSDCard);
             string tempRoot = Directory.GetDirectoryRoot(tempPath);
             string dataDirRoot = Directory.GetDirectoryRoot(mDataDir);
             long totalSizeInTemp = 0;
             // Either file alone counts for nothing; both must exist for their sizes to be added.
-            if (File.Exists(dataVdiFile) && File.Exists(sharedVdiFile))
+            if (File.Exists(dataVdiFile) && File.Exists(sdCardVdiFile))
             {
                 FileInfo dataVdiFileInfo = new FileInfo(dataVdiFile);
                 totalSizeInTemp += dataVdiFileInfo.Length;
-                FileInfo sharedVdiFileInfo = new FileInfo(sharedVdiFile);
-                totalSizeInTemp += sharedVdiFileInfo.Length;
+                FileInfo sdCardVdiFileInfo = new FileInfo(sdCardVdiFile);
+                totalSizeInTemp += sdCardVdiFileInfo.Length;
             }
 
             if (installerProperties != null)
@@ -428,8 +428,8 @@ namespace BrilaLix.hyperDroid.InstallerUtils
             {
                 Logger.Info("Checking for disk space.");
 
-                DriveInfo diskDriveInfo = new DriveInfo(mDataDir);
-                long freeSpace = diskDriveInfo.AvailableFreeSpace;
+                DriveInfo dataDriveInfo = new DriveInfo(mDataDir);
+                long freeSpace = dataDriveInfo.AvailableFreeSpace;
                 long required;
                 // Client-started runs need 3 GB free on the data drive and standalone runs 2 GB;
                 // e.g. 1.5 GB free fails a standalone run and records ceil(2147483648 /
@@ -448,21 +448,21 @@ namespace BrilaLix.hyperDroid.InstallerUtils
                 {
                     Logger.Error("Space available is less, failing disk space check");
                     mSpaceRequiredInGbProgramData = (int)Math.Ceiling((double)required / GB_MULTIPLIER);
-                    mDriveNameProgramData = diskDriveInfo.Name;
+                    mDriveNameProgramData = dataDriveInfo.Name;
                     return false;
                 }
 
                 // The install drive is checked only after the data drive passes, so at most one
                 // shortfall is recorded per run; 70 MB is 73400320 bytes, stored as 70.
-                DriveInfo myDriveInfo = new DriveInfo(mInstallDir);
-                freeSpace = myDriveInfo.AvailableFreeSpace;
+                DriveInfo installDriveInfo = new DriveInfo(mInstallDir);
+                freeSpace = installDriveInfo.AvailableFreeSpace;
                 required = 70 * MB_MULTIPLIER;
                 Logger.Info("Space required: {0} MB, space available: {1} MB for InstallDir: {2}", required / MB_MULTIPLIER, freeSpace / MB_MULTIPLIER, mInstallDir);
                 if (freeSpace < required)
                 {
                     Logger.Error("Space available is less, failing disk space check");
                     mSpaceRequiredInMbProgramFiles = (int)((required / MB_MULTIPLIER));
-                    mDriveNameProgramFiles = myDriveInfo.Name;
+                    mDriveNameProgramFiles = installDriveInfo.Name;
                     return false;
                 }
             }
@@ -481,7 +481,7 @@ namespace BrilaLix.hyperDroid.InstallerUtils
         /// machine reporting 1023 MiB fails. A failed query or a value long.Parse rejects is logged
         /// and the check passes.
         /// </summary>
-        private bool CheckPhyiscalMemory()
+        private bool CheckPhysicalMemory()
         {
             try
             {
@@ -519,11 +519,11 @@ namespace BrilaLix.hyperDroid.InstallerUtils
 
                 if (!checkDotNet45 || Utils.IsOSWinXP())
                 {
-                    CheckDotnet4Full chkDotNet4Client = new CheckDotnet4Full();
-                    chkDotnet45.SetSuccessor(chkDotNet4Client);
+                    CheckDotnet4Full chkDotNet4 = new CheckDotnet4Full();
+                    chkDotnet45.SetSuccessor(chkDotNet4);
 
                     CheckDotnet35Full chkDotNet35 = new CheckDotnet35Full();
-                    chkDotNet4Client.SetSuccessor(chkDotNet35);
+                    chkDotNet4.SetSuccessor(chkDotNet35);
                 }
 
                 if (!chkDotnet45.CheckDotnetSetup(key))

@@ -58,7 +58,7 @@ namespace Installer.Tests
             string bstk = MakeAndroidBstk(Path.Combine(mDir, "Engine"), Path.Combine(mDir, "Data"), true);
             var upgrade = new UpgradeWithLatestBstkFileStructure();
             string copy = bstk + ".copy";
-            upgrade.WriteStreamToFile(copy, upgrade.GetVirtualBoxSerialisedObejct(bstk));
+            upgrade.WriteStreamToFile(copy, upgrade.GetVirtualBoxSerialisedObject(bstk));
 
             Assert.Equal(Canonical(XDocument.Load(bstk).Root), Canonical(XDocument.Load(copy).Root));
         }
